@@ -202,6 +202,20 @@ public static partial class Bestanden
         return img;
     }
 
+    /// <summary>Zet een ImageMagick-beeld om naar een bitmap in het gedeelde formaat (BGRA, voorvermenigvuldigd).</summary>
+    private static unsafe SKBitmap UitMagick(IMagickImage<byte> img)
+    {
+        int w = (int)img.Width, h = (int)img.Height;
+        // ImageMagick hands out unpremultiplied BGRA bytes; reading them through a pixmap of that
+        // kind converts them into the premultiplied layout of the rest of the program.
+        byte[] kleuren = img.GetPixelsUnsafe().ToByteArray(PixelMapping.BGRA)!;
+        var bmp = Document.NieuwBeeld(w, h);
+        fixed (byte* p = kleuren)
+        using (var pm = new SKPixmap(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Unpremul), (IntPtr)p, w * 4))
+            pm.ReadPixels(bmp.Info, bmp.GetPixels(), bmp.RowBytes);
+        return bmp;
+    }
+
     // ─── Open ───────────────────────────────────────────────────────────
 
     /// <summary>Opent een Photoshop-bestand laag voor laag; het eerste beeld is het samengevoegde geheel.</summary>

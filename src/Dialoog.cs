@@ -23,7 +23,7 @@ public class Dialoog : Form
     /// Converts the logical width to device pixels for the current DPI, taking 96 dpi as 100%: at
     /// 144 dpi the default 360 becomes 540.
     /// </summary>
-    protected int Breed => LogicalToDeviceUnits(BreedLogisch);
+    protected int Breed => Stijl.D(BreedLogisch);
     protected int BreedLogisch { get; set; } = 360;
     /// <summary>Zet het dialoogvenster naast de werkplek in plaats van er in het midden</summary>
     protected bool Opzij { get; set; }
@@ -44,8 +44,11 @@ public class Dialoog : Form
         // KeyPreview lets the form's KeyDown see Enter and Escape before the focused control does.
         KeyPreview = true;
 
-
-        Rooster.Padding = new(LogicalToDeviceUnits(24), LogicalToDeviceUnits(20), LogicalToDeviceUnits(24), 0);
+        Rooster = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, BackColor = Stijl.Achter };
+        _knoppen = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoSize = true, BackColor = Stijl.Achter };
+        Ok = new Knop { Text = "OK", Accent = true };
+        Annuleer = new Knop { Text = "Annuleren" };
+        Rooster.Padding = new(Stijl.D(24), Stijl.D(20), Stijl.D(24), 0);
 
         _knoppen.Controls.Add(Annuleer);
         _knoppen.Controls.Add(Ok);
@@ -77,8 +80,8 @@ public class Dialoog : Form
             {
                 // Each button is at least 96 logical pixels wide, or wider if PassendeBreedte asks
                 // for more, and 36 high.
-                k.Size = new Size(Math.Max(LogicalToDeviceUnits(96), k.PassendeBreedte()), LogicalToDeviceUnits(36));
-                k.Margin = new(LogicalToDeviceUnits(8), 0, 0, 0);
+                k.Size = new Size(Math.Max(Stijl.D(96), k.PassendeBreedte()), Stijl.D(36));
+                k.Margin = new(Stijl.D(8), 0, 0, 0);
             }
             // Runs after the buttons are sized, because Herschik reads the buttons panel's
             // preferred size.
@@ -110,7 +113,7 @@ public class Dialoog : Form
     protected virtual bool Controleer() => true;
 
 
-    protected int D(int v) => LogicalToDeviceUnits(v);
+    protected int D(int v) => Stijl.D(v);
 
     /// <summary>
     /// Window width is the larger of the panel's preferred width and Breed plus a 24 px margin on

@@ -16,6 +16,28 @@ public static partial class Filters
     public delegate void PixelActie(ref byte b, ref byte g, ref byte r, byte a);
 
     /// <summary>
+    /// Runs the action over every pixel in place. The action sees the colour without the
+    /// premultiplied alpha, and what it writes is multiplied back; with lezen nothing is written.
+    /// </summary>
+    static unsafe void PerPixel(SKBitmap beeld, PixelActie actie, bool lezen = false)
+    {
+        byte* f = (byte*)beeld.GetPixels();
+        for (int y = 0; y < beeld.Height; y++)
+        {
+            byte* p = f + (long)y * beeld.RowBytes;
+            for (int x = 0; x < beeld.Width; x++, p += 4)
+            {
+                byte a = p[3];
+                byte b = Los(p[0], a), g = Los(p[1], a), r = Los(p[2], a);
+                actie(ref b, ref g, ref r, a);
+                if (lezen) continue;
+                p[0] = (byte)((b * a + 127) / 255); p[1] = (byte)((g * a + 127) / 255); p[2] = (byte)((r * a + 127) / 255);
+            }
+        }
+        static byte Los(byte v, byte a) => a == 0 ? (byte)0 : (byte)Math.Min(255, (v * 255 + a / 2) / a);
+    }
+
+    /// <summary>
     /// Draws the source once at the origin with the given paint into a fresh bitmap of the same
     /// size, so whatever colour or image filter sits on the paint is baked into the result.
     /// </summary>

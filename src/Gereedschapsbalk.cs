@@ -26,7 +26,7 @@ public sealed class Gereedschapsbalk : Getekend
         [Gereedschap.Bijsnijden, Gereedschap.Pipet],
         [Gereedschap.Penseel, Gereedschap.Gum, Gereedschap.Emmer, Gereedschap.Verloop],
         [Gereedschap.Tekst],
-        [Gereedschap.Hand, Gereedschap.Zoom],
+        [Gereedschap.Hand, Gereedschap.Zoomen],
     ];
 
     /// <summary>Een kleur moet gekozen worden.</summary>

@@ -287,12 +287,12 @@ public sealed class Hoofdvenster : Form, IMessageFilter
         Load += (_, _) =>
         {
             // Maten in schermpixels.
-            _menu.Height = LogicalToDeviceUnits(36);
-            _opties.Height = LogicalToDeviceUnits(48);
-            _gereedschap.Width = LogicalToDeviceUnits(52);
-            _lagen.Width = LogicalToDeviceUnits(288);
-            _status.Height = LogicalToDeviceUnits(28);
-            _tabs.Height = LogicalToDeviceUnits(34);
+            _menu.Height = Stijl.D(36);
+            _opties.Height = Stijl.D(48);
+            _gereedschap.Width = Stijl.D(52);
+            _lagen.Width = Stijl.D(288);
+            _status.Height = Stijl.D(28);
+            _tabs.Height = Stijl.D(34);
             // Bouw runs only after _opties has its final height.
             _opties.Bouw();
             // ZetVenster restores the saved bounds. Wissel then shows the welcome page, because no
@@ -1178,7 +1178,7 @@ public sealed class Hoofdvenster : Form, IMessageFilter
     }
 
     /// <summary>Het kleinste vak rond alle pixels die niet helemaal doorzichtig zijn; leeg als er geen zijn.</summary>
-    private static SKRectI Inhoud(SKBitmap b)
+    internal static SKRectI Inhoud(SKBitmap b)
     {
         // Reads raw pixel memory. The fourth byte of each 4-byte pixel is the alpha that is
         // tested. Rows are stepped by RowBytes, since a row can be longer than Width times 4.
@@ -1415,7 +1415,7 @@ public sealed class Hoofdvenster : Form, IMessageFilter
     protected override void WndProc(ref Message m)
     {
         // Een klik activeert het hoofdvenster niet zolang het tekstvenster open is.
-        if (_tekstvenster != null && m.Msg == 0x0021) { m.Result = 3; return; }
+        if (_tekstvenster != null && m.Msg == 0x0021) { m.Result = (IntPtr)3; return; }
         base.WndProc(ref m);
     }
 
@@ -1927,7 +1927,7 @@ public sealed class Hoofdvenster : Form, IMessageFilter
         T(Keys.G, () => _wb.Gereedschap = _wb.Gereedschap == Gereedschap.Emmer ? Gereedschap.Verloop : Gereedschap.Emmer);
         T(Keys.T, () => _wb.Gereedschap = Gereedschap.Tekst);
         T(Keys.H, () => _wb.Gereedschap = Gereedschap.Hand);
-        T(Keys.Z, () => _wb.Gereedschap = Gereedschap.Zoom);
+        T(Keys.Z, () => _wb.Gereedschap = Gereedschap.Zoomen);
         T(Keys.D, () => { _wb.Voorgrond = SKColors.Black; _wb.Achtergrond = SKColors.White; });
         T(Keys.X, () => (_wb.Voorgrond, _wb.Achtergrond) = (_wb.Achtergrond, _wb.Voorgrond));
         // Above 10 the size shrinks by 15%, from 10 down it drops by 1, never below 1. Example: 20
@@ -1984,10 +1984,10 @@ public sealed class Hoofdvenster : Form, IMessageFilter
     public bool PreFilterMessage(ref Message m)
     {
         // The release of the space bar ends canvas panning, wherever the focus is.
-        if (m.Msg == 0x101 && m.WParam == 0x20) _doek.Spatie = false;
+        if (m.Msg == 0x101 && m.WParam == (IntPtr)0x20) _doek.Spatie = false;
         // Any press or release of Alt, including the system-key variants, is passed to the canvas
         // through AltVeranderd.
-        if (m.Msg is 0x100 or 0x101 or 0x104 or 0x105 && m.WParam == 0x12) _doek.AltVeranderd();
+        if (m.Msg is 0x100 or 0x101 or 0x104 or 0x105 && m.WParam == (IntPtr)0x12) _doek.AltVeranderd();
         // Returning true stops the message from being dispatched. HoudTegen decides that while the
         // text dialog is open.
         return HoudTegen(ref m);

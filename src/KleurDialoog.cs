@@ -8,6 +8,7 @@
  */
 using SkiaSharp;
 using SWF = System.Windows.Forms;
+using Drawing = System.Drawing;
 
 namespace Design;
 

@@ -58,7 +58,7 @@ public sealed class LagenPaneel : Panel
         {
             if (_bijwerken || _doc is null) return;
             _doc.Stap("Overvloeimodus");
-            _doc.ActieveLaag.Modus = Laag.Modi[_modus.Index].Menging;
+            _doc.ActieveLaag.Modus = Laag.Modi[_modus.Index].Mode;
             _doc.MeldLagen();
         };
         _dekking.Veranderd += () =>
@@ -100,7 +100,7 @@ public sealed class LagenPaneel : Panel
     /// Converts logical pixels to device pixels for the control's current DPI; all layout numbers
     /// go through it.
     /// </summary>
-    private int D(int v) => LogicalToDeviceUnits(v);
+    private int D(int v) => Stijl.D(v);
 
     public Document? Document
     {
@@ -121,7 +121,7 @@ public sealed class LagenPaneel : Panel
         _bijwerken = true;
         if (_doc is not null)
         {
-            var i = Array.FindIndex(Laag.Modi, m => m.Menging == _doc.ActieveLaag.Modus);
+            var i = Array.FindIndex(Laag.Modi, m => m.Mode == _doc.ActieveLaag.Modus);
             // If the active layer's mode is not in Laag.Modi, FindIndex gives -1 and the picker
             // falls back to the first entry.
             _modus.Index = Math.Max(0, i);
@@ -233,7 +233,7 @@ public sealed class LagenPaneel : Panel
         private Bitmap Duim(Laag l, int maat)
         {
             // The drawing callback of a preview running on this layer, if any.
-            var voor = _p._doc?.Voorbeeld is { } v && v.l == l ? v.teken : null;
+            var voor = _p._doc?.Voorbeeld is { } v && v.laag == l ? v.teken : null;
             // A cached thumbnail is reused only without a preview, when the layer still holds the
             // same bitmap object and the size is unchanged.
             if (voor is null && _duimen.TryGetValue(l, out var was)
@@ -318,7 +318,7 @@ public sealed class LagenPaneel : Panel
                 // tekenbakken dat doen; alleen wat werkelijk wijkt van de norm.
                 string regeltje =
                     (l.Tekst is not null ? "Tekst  " : "") +
-                    (l.Modus == SKBlendMode.SrcOver ? "" : Laag.Modi.First(m => m.Menging == l.Modus).Naam + "  ") +
+                    (l.Modus == SKBlendMode.SrcOver ? "" : Laag.Modi.First(m => m.Mode == l.Modus).Naam + "  ") +
                     (l.Dekking < 1 ? $"{Math.Round(l.Dekking * 100)}%  " : "") +
                     (l.Effecten?.Iets == true ? "fx" : "");
                 if (regeltje != "")

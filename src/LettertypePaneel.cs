@@ -115,7 +115,7 @@ public sealed class LettertypePaneel : Form {
 		base.OnFormClosed(e);
 	}
 
-	int D(int v) => LogicalToDeviceUnits(v);
+	int D(int v) => Stijl.D(v);
 	/// <summary>
 	/// At 96 dpi this is 6*2+36 = 48, with a list height of 396. With 20 fonts, MaxScroll is
 	/// 720-396 = 324.
@@ -294,7 +294,7 @@ public sealed class LettertypePaneel : Form {
 		var gr = e.Graphics;
 		gr.Clear(Stijl.Uitklap);
 		Stijl.Hoogkwaliteit(gr);
-		var sch = DeviceDpi / 96f;
+		var sch = Stijl.S;
 		int rh = D(RegelH);
 		// At width 400 and 96 dpi, the name column is 386/2-16 = 177 px and the sample column
 		// 400-14-177-44 = 165 px.

@@ -88,4 +88,49 @@ public static partial class Lettertypen {
 			: new string(tekst.Select(c => c > 32 && c < 256 && t.GetGlyph(c) == 0 && t.GetGlyph(0xF000 + c) != 0 ? (char)(0xF000 + c) : c).ToArray());
 
 	static unsafe void* Methode(void* o, int nr) => (*(void***)o)[nr];
+
+	/// Het lettertypebestand dat DirectWrite bij deze naam kiest, zoals Windows het zelf zou vinden; null als het er geen heeft.
+	static unsafe SKTypeface? ViaWindows(string naam, bool vet, bool cursief) {
+		if (!_geprobeerd) {
+			// The shared factory and its GDI interop are made once; without them every lookup
+			// goes to SkiaSharp.
+			_geprobeerd = true;
+			Guid iid = new("b859ee5a-d838-4b5b-a2e8-1adc7d93db48"); // IDWriteFactory
+			void* fabriek = null, interop = null;
+			if (DWriteCreateFactory(0, &iid, &fabriek) >= 0 && fabriek != null
+				&& ((delegate* unmanaged[Stdcall]<void*, void**, int>)Methode(fabriek, 17))(fabriek, &interop) >= 0) // GetGdiInterop
+				_interop = interop;
+		}
+		if (_interop == null || naam.Length > 31) return null;
+		LOGFONT lf = default;
+		lf.lfWeight = vet ? 700 : 400;
+		lf.lfItalic = (byte)(cursief ? 1 : 0);
+		lf.lfCharSet = 1; // DEFAULT_CHARSET
+		for (int i = 0; i < naam.Length; i++) lf.lfFaceName[i] = naam[i];
+		void* font = null, vlak = null, bestand = null, lader = null, lokaal = null;
+		try {
+			// CreateFontFromLOGFONT, CreateFontFace, GetFiles, GetReferenceKey, GetLoader, and the
+			// local loader's path of that key.
+			if (((delegate* unmanaged[Stdcall]<void*, LOGFONT*, void**, int>)Methode(_interop, 3))(_interop, &lf, &font) < 0) return null;
+			if (((delegate* unmanaged[Stdcall]<void*, void**, int>)Methode(font, 13))(font, &vlak) < 0) return null;
+			uint aantal = 1;
+			if (((delegate* unmanaged[Stdcall]<void*, uint*, void**, int>)Methode(vlak, 4))(vlak, &aantal, &bestand) < 0 || bestand == null) return null;
+			uint index = ((delegate* unmanaged[Stdcall]<void*, uint>)Methode(vlak, 5))(vlak);
+			void* sleutel; uint lengte;
+			if (((delegate* unmanaged[Stdcall]<void*, void**, uint*, int>)Methode(bestand, 3))(bestand, &sleutel, &lengte) < 0) return null;
+			if (((delegate* unmanaged[Stdcall]<void*, void**, int>)Methode(bestand, 4))(bestand, &lader) < 0) return null;
+			Guid lokaalIid = new("b2d9f3ec-c9fe-4a11-a2ec-d86208f7c0a2"); // IDWriteLocalFontFileLoader
+			if (((delegate* unmanaged[Stdcall]<void*, Guid*, void**, int>)Methode(lader, 0))(lader, &lokaalIid, &lokaal) < 0) return null;
+			uint padLengte;
+			if (((delegate* unmanaged[Stdcall]<void*, void*, uint, uint*, int>)Methode(lokaal, 4))(lokaal, sleutel, lengte, &padLengte) < 0) return null;
+			var pad = new char[padLengte + 1];
+			fixed (char* p = pad)
+				if (((delegate* unmanaged[Stdcall]<void*, void*, uint, char*, uint, int>)Methode(lokaal, 5))(lokaal, sleutel, lengte, p, padLengte + 1) < 0) return null;
+			return SKTypeface.FromFile(new string(pad, 0, (int)padLengte), (int)index);
+		}
+		finally {
+			foreach (var o in new[] { (IntPtr)lokaal, (IntPtr)lader, (IntPtr)bestand, (IntPtr)vlak, (IntPtr)font })
+				if (o != IntPtr.Zero) ((delegate* unmanaged[Stdcall]<void*, uint>)Methode((void*)o, 2))((void*)o);
+		}
+	}
 }

@@ -101,8 +101,8 @@ public sealed class OmzetDialoog : Dialoog
         {
             using var dlg = new FolderBrowserDialog
             {
-                Description = "Kies de map met afbeeldingen", UseDescriptionForTitle = true,
-                InitialDirectory = inst.LaatsteMap ?? ""
+                Description = "Kies de map met afbeeldingen",
+                SelectedPath = inst.LaatsteMap ?? ""
             };
             // Only files directly in the chosen folder are listed, not files in subfolders, and
             // files ending in .design are left out.

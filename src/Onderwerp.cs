@@ -94,9 +94,9 @@ public static class Onderwerp
                 var v = dicht is not null ? dicht.Buffer.Span[y * Maat + x] : stof[0, 0, y, x];
                 // For example, v = 0 gives 0.5, stored as 128, and v = 2 gives about 0.88, stored
                 // as 225.
-                var waarde = 1f / (1f + MathF.Exp(-v));
+                var waarde = 1f / (1f + (float)Math.Exp(-v));
                 // Rows are addressed with RowBytes because a row can be longer than Maat bytes.
-                zp[y * rij + x] = (byte)Math.Clamp((int)MathF.Round(waarde * 255), 0, 255);
+                zp[y * rij + x] = (byte)Math.Clamp((int)Math.Round(waarde * 255), 0, 255);
             }
         // Terug naar de maat van het origineel.
         return Filters.SchaalMasker(zacht, beeld.Width, beeld.Height);

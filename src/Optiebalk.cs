@@ -52,7 +52,7 @@ public sealed class Optiebalk : Panel
     }
 
     /// <summary>Logische pixels naar apparaatpixels.</summary>
-    private int D(int v) => LogicalToDeviceUnits(v);
+    private int D(int v) => Stijl.D(v);
 
     /// <summary>De opties van het actieve gereedschap.</summary>
     public void Bouw()
@@ -190,7 +190,7 @@ public sealed class Optiebalk : Panel
             case Gereedschap.Hand:
                 Tekst("Sleep om te schuiven; met de spatiebalk kan dat ook vanuit elk ander gereedschap");
                 break;
-            case Gereedschap.Zoom:
+            case Gereedschap.Zoomen:
                 Tekst("Klik om in te zoomen, met Alt of de rechtermuisknop om uit te zoomen");
                 break;
         }

@@ -26,7 +26,6 @@ static class Program
     {
         // These WinForms settings have to be applied before the first window is created;
         // SetCompatibleTextRenderingDefault throws after that point.
-        Forms.Application.SetHighDpiMode(Forms.HighDpiMode.PerMonitorV2);
         Forms.Application.EnableVisualStyles();
         Forms.Application.SetCompatibleTextRenderingDefault(false);
         // Uninstall is checked before installer detection, so it is handled whatever IsInstaller
@@ -108,7 +107,7 @@ static class Program
         {
             // Every tool with fijn false, plus Zoom with fijn true, minus Tekst; Item1 is the tool
             // value.
-            var gg = Enum.GetValues<Gereedschap>().Select(g => (g, fijn: false)).Append((Gereedschap.Zoom, true)).Where(x => x.Item1 != Gereedschap.Tekst).ToList();
+            var gg = Enum.GetValues<Gereedschap>().Select(g => (g, fijn: false)).Append((Gereedschap.Zoomen, fijn: true)).Where(x => x.Item1 != Gereedschap.Tekst).ToList();
             // Each cursor gets a 100-pixel-wide column; rows 0 to 299 are white, black and gray
             // bands and rows 300 to 499 are steel blue.
             using (var strip = new Drawing.Bitmap(gg.Count * 100, 500))
@@ -205,7 +204,7 @@ static class Program
                         "export" => new ExportDialoog("WebP", 85, _ => 245_000),
                         "web" => new WebDialoog(ProefFoto(), 4_400_000, new Instellingen()),
                         "laagstijl" => v.ProefLaagstijl(),
-                        "lagenmenu" => v.ProefLagenmenu(),
+                        "lagenmenu" => v.ProefLagenmenu(0),
                         "tekstlive" => v.ProefTekst(),
                         "lettertypen" => ProefLettertypen(v, Waarde("--zoek")),
                         "tekststijl" => ProefTekststijl(v, Waarde("--letter") ?? "Segoe Script", Waarde("--kleur") ?? "C03030"),

@@ -187,7 +187,7 @@ public sealed class TekstDialoog : Dialoog
         // 700 is bold and 400 is regular.
         _letter = CreateFont(-_getoond.Item4, 0, 0, 0, Vet ? 700 : 400, Cursief ? 1 : 0, 0, 0, 1, 0, 0, 5, 0, Lettertypen.WindowsNaam(Font_));
         // WM_SETFONT with lParam 1 makes the box redraw with the new font.
-        SendMessage(_tekst.Handle, 0x30 /* WM_SETFONT */, _letter, 1);
+        SendMessage(_tekst.Handle, 0x30 /* WM_SETFONT */, _letter, (IntPtr)1);
         // The old font is deleted only after the box holds the new one, so the control is never
         // left pointing at a freed handle.
         if (oud != IntPtr.Zero) DeleteObject(oud);
@@ -250,7 +250,7 @@ public sealed class TekstDialoog : Dialoog
         {
             // Selects the box's own font, obtained by WM_GETFONT, into the device context so
             // GetTextFace reports the face Windows actually resolved.
-            IntPtr oud = SelectObject(dc, SendMessage(_tekst.Handle, 0x31 /* WM_GETFONT */, 0, 0));
+            IntPtr oud = SelectObject(dc, SendMessage(_tekst.Handle, 0x31 /* WM_GETFONT */, IntPtr.Zero, IntPtr.Zero));
             System.Text.StringBuilder naam = new(64);
             GetTextFace(dc, 64, naam);
             // The previous object is restored before the context is released in finally.
