@@ -9,13 +9,15 @@ namespace Design;
 /// <summary>Een invoerveld: een afgerond vlak met een tekstvak erin en eventueel een eenheid erachter.</summary>
 public sealed class Veld : Getekend
 {
-    public TextBox Invoer { get; }
+    public TextBox Invoer { get; } = new() { BorderStyle = BorderStyle.None, ForeColor = Stijl.Tekst };
     private string _eenheid = "";
     private Color _vulling = Stijl.Veld;
 
+
     public Veld(float grootte)
     {
-        Invoer = new TextBox { BorderStyle = BorderStyle.None, BackColor = _vulling, ForeColor = Stijl.Tekst, Font = Stijl.Letter(grootte) };
+        Invoer.BackColor = _vulling;
+        Invoer.Font = Stijl.Letter(grootte);
         Invoer.GotFocus += (_, _) => Invalidate();
         Invoer.LostFocus += (_, _) => Invalidate();
         Controls.Add(Invoer);
@@ -34,8 +36,8 @@ public sealed class Veld : Getekend
 
     protected override void OnLayout(LayoutEventArgs e)
     {
-        int rechts = _eenheid == "" ? 0 : TextRenderer.MeasureText(_eenheid, Font).Width + D(4);
-        Invoer.Bounds = new Rectangle(D(12), (Height - Invoer.PreferredHeight) / 2, Math.Max(1, Width - D(24) - rechts), Invoer.PreferredHeight);
+        int rechts = _eenheid == "" ? 0 : TextRenderer.MeasureText(_eenheid, Font, Size.Empty, TextFormatFlags.NoPadding).Width + D(4);
+        Invoer.Bounds = new Rectangle(D(8), (Height - Invoer.PreferredHeight) / 2, Math.Max(1, Width - D(16) - rechts), Invoer.PreferredHeight);
         base.OnLayout(e);
     }
 
@@ -47,7 +49,7 @@ public sealed class Veld : Getekend
         Stijl.Vlak(g, new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 6 * S, _vulling,
             Invoer.Focused ? Stijl.Accent : MuisBoven ? Stijl.RandHover : Stijl.Rand);
         if (_eenheid != "")
-            TextRenderer.DrawText(g, _eenheid, Font, new Rectangle(0, 0, Width - D(12), Height), Stijl.Sub,
+            TextRenderer.DrawText(g, _eenheid, Font, new Rectangle(0, 0, Width - D(8), Height), Stijl.Sub,
                 TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
     }
 }
