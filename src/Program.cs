@@ -21,9 +21,22 @@ static class Program
     /// class.
     /// </summary>
     public static bool Proef;
+    [DllImport("libdl.so.2")]
+    static extern IntPtr dlopen(string file, int flags);
+    /// <summary>
+    /// ImageMagick's native library carries its own GLib and cairo. It is set up before GDI+ loads
+    /// the system's GLib (the other order aborts on Linux), and on Linux the system's cairo is
+    /// loaded globally first (RTLD_NOW | RTLD_GLOBAL), so that GDI+ does not bind to Magick's.
+    /// </summary>
+    internal static void StartMagick()
+    {
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) dlopen("libcairo.so.2", 0x102);
+        ImageMagick.MagickNET.Initialize();
+    }
     [STAThread]
     static int Main(string[] args)
     {
+        StartMagick();
         // These WinForms settings have to be applied before the first window is created;
         // SetCompatibleTextRenderingDefault throws after that point.
         Forms.Application.EnableVisualStyles();

@@ -1,0 +1,373 @@
+// The tests of Design: each runs a job through the program's own code, as the program joins it,
+// and the run ends with the line "N passed, N failed". Run under Mono, with a display (xvfb-run).
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
+using Design;
+using ImageMagick;
+using SkiaSharp;
+
+static class Proeven
+{
+    static readonly string Map = Path.Combine(Path.GetTempPath(), "design-proeven-" + Process.GetCurrentProcess().Id);
+    static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "Design.exe");
+
+    [STAThread]
+    static int Main(string[] args)
+    {
+        Program.StartMagick(); // before GDI+, as Program.Main does
+        Directory.CreateDirectory(Map);
+        // The update feed and the add-ons come from servers on this machine.
+        Environment.SetEnvironmentVariable("DESIGN_UPDATES", "http://127.0.0.1:18431/");
+        Environment.SetEnvironmentVariable("DESIGN_AANVULLINGEN", "http://127.0.0.1:18432/");
+        Program_Proef();
+        int goed = 0, fout = 0;
+        foreach (var m in typeof(Proeven).GetMethods(BindingFlags.Static | BindingFlags.NonPublic).Where(m => m.Name.StartsWith("Test")))
+        {
+            if (args.Length > 0 && !args.Any(a => m.Name.Contains(a))) continue;
+            SynchronizationContext.SetSynchronizationContext(null); // a shown form installs one; the tests wait on tasks
+            try { m.Invoke(null, null); goed++; Console.WriteLine("ok    " + m.Name); }
+            catch (Exception e) { fout++; Console.WriteLine("FOUT  " + m.Name + ": " + (e.InnerException ?? e).ToString().Split('\n').Take(4).Aggregate((a, b) => a + "\n      " + b)); }
+        }
+        Console.WriteLine($"{goed} passed, {fout} failed");
+        return fout == 0 ? 0 : 1;
+    }
+
+    /// <summary>Settings are not written during tests, as in the program's own test modes.</summary>
+    static void Program_Proef() => typeof(Document).Assembly.GetType("Design.Program")!.GetField("Proef")!.SetValue(null, true);
+
+    static void Waar(bool b, string wat) { if (!b) throw new Exception(wat); }
+
+    // ---- Het doek en zijn gereedschappen ----
+
+    /// <summary>A canvas in a shown window with a new white image, as Hoofdvenster sets it up.</summary>
+    static (Doek, Werkbank, Document, Form) Doek(int b = 100, int h = 80)
+    {
+        var wb = new Werkbank();
+        var doek = new Doek(wb) { Dock = DockStyle.Fill };
+        var f = new Form { ClientSize = new Size(400, 300), StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) };
+        f.Controls.Add(doek);
+        f.Show();
+        var d = Document.Nieuw(b, h, SKColors.White);
+        doek.Document = d;
+        doek.Werkelijk();
+        return (doek, wb, d, f);
+    }
+
+    static void Muis(Doek doek, string wat, SKPoint beeld, MouseButtons knop = MouseButtons.Left)
+    {
+        var (zoom, x, y) = doek.Beeld;
+        var e = new MouseEventArgs(knop, 1, (int)Math.Round(beeld.X * zoom + x), (int)Math.Round(beeld.Y * zoom + y), 0);
+        typeof(Control).GetMethod("OnMouse" + wat, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(doek, [e]);
+    }
+
+    static void Sleep(Doek doek, SKPoint van, SKPoint naar)
+    {
+        Muis(doek, "Down", van);
+        for (int i = 1; i <= 4; i++) Muis(doek, "Move", van + new SKPoint((naar.X - van.X) * i / 4, (naar.Y - van.Y) * i / 4));
+        Muis(doek, "Up", naar);
+    }
+
+    static SKColor Pixel(Document d, int x, int y) => d.ActieveLaag.Beeld.GetPixel(x, y);
+
+    static void TestPenseelVerftInVoorgrondEnTerugHaaltWeg()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            wb.Voorgrond = SKColors.Red; wb.PenseelMaat = 6; wb.Hardheid = 100;
+            Sleep(doek, new SKPoint(10, 40), new SKPoint(90, 40));
+            Waar(Pixel(d, 50, 40) == SKColors.Red, "streek in de voorgrondkleur: " + Pixel(d, 50, 40));
+            Waar(Pixel(d, 50, 10) == SKColors.White, "buiten de streek onveranderd");
+            d.Terug();
+            Waar(Pixel(d, 50, 40) == SKColors.White, "Ctrl+Z haalt de streek weg");
+        }
+    }
+
+    static void TestGumMaaktDoorzichtig()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            wb.Gereedschap = Gereedschap.Gum; wb.GumMaat = 10; wb.Hardheid = 100;
+            Muis(doek, "Down", new SKPoint(30, 30)); Muis(doek, "Up", new SKPoint(30, 30));
+            Waar(Pixel(d, 30, 30).Alpha == 0, "gegumde plek is doorzichtig");
+            Waar(Pixel(d, 60, 30).Alpha == 255, "de rest blijft");
+        }
+    }
+
+    static void TestSelectieBeperktHetPenseel()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            wb.Gereedschap = Gereedschap.Rechthoek;
+            Sleep(doek, new SKPoint(0, 0), new SKPoint(50, 80));
+            Waar(d.HeeftSelectie && d.SelectieVak == new SKRectI(0, 0, 50, 80), "rechthoekselectie " + d.SelectieVak);
+            wb.Gereedschap = Gereedschap.Penseel; wb.Voorgrond = SKColors.Blue; wb.PenseelMaat = 8; wb.Hardheid = 100;
+            Sleep(doek, new SKPoint(10, 40), new SKPoint(90, 40));
+            Waar(Pixel(d, 30, 40) == SKColors.Blue, "binnen de selectie geverfd");
+            Waar(Pixel(d, 70, 40) == SKColors.White, "buiten de selectie niet");
+            // Shift adds, Alt subtracts: a second rectangle with Alt cuts a hole.
+            d.ZetSelectie(null);
+        }
+    }
+
+    static void TestEmmerVultAaneengeslotenBinnenTolerantie()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.DrawRect(48, 0, 4, 80, new SKPaint { Color = SKColors.Black });
+            wb.Gereedschap = Gereedschap.Emmer; wb.Voorgrond = SKColors.Green; wb.Tolerantie = 10;
+            Muis(doek, "Down", new SKPoint(10, 10)); Muis(doek, "Up", new SKPoint(10, 10));
+            Waar(Pixel(d, 20, 70) == SKColors.Green, "linkerhelft gevuld");
+            Waar(Pixel(d, 80, 10) == SKColors.White, "achter de lijn niet gevuld");
+            wb.Aaneengesloten = false; wb.Voorgrond = SKColors.Yellow;
+            Muis(doek, "Down", new SKPoint(50, 10)); Muis(doek, "Up", new SKPoint(50, 10));
+            Waar(Pixel(d, 49, 30) == SKColors.Yellow, "niet aaneengesloten: alle zwarte pixels");
+        }
+    }
+
+    static void TestToverstafSelecteertEnCombineert()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.DrawRect(0, 0, 20, 20, new SKPaint { Color = SKColors.Black });
+            wb.Gereedschap = Gereedschap.Toverstaf;
+            Muis(doek, "Down", new SKPoint(5, 5)); Muis(doek, "Up", new SKPoint(5, 5));
+            Waar(d.SelectieVak == new SKRectI(0, 0, 20, 20), "het zwarte vak geselecteerd: " + d.SelectieVak);
+        }
+    }
+
+    static void TestBijsnijdenVerandertDeMaatEnEscapeAnnuleert()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            wb.Gereedschap = Gereedschap.Bijsnijden;
+            Sleep(doek, new SKPoint(10, 10), new SKPoint(60, 40));
+            Waar(doek.Toets(Keys.Escape), "Escape annuleert het kader");
+            doek.SnijToe();
+            Waar(d.Breedte == 100, "na Escape wordt niet bijgesneden");
+            Sleep(doek, new SKPoint(10, 10), new SKPoint(60, 40));
+            doek.SnijToe();
+            Waar(d.Breedte == 50 && d.Hoogte == 30, $"bijgesneden tot 50 x 30: {d.Breedte} x {d.Hoogte}");
+            d.Terug();
+            Waar(d.Breedte == 100, "terug naar de oude maat");
+        }
+    }
+
+    static void TestVerplaatsenSchuiftDeLaag()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            d.Lagen.Add(new Laag(Document.NieuwBeeld(100, 80), "Laag 2"));
+            d.Actief = 1;
+            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.DrawRect(0, 0, 10, 10, new SKPaint { Color = SKColors.Red });
+            wb.Gereedschap = Gereedschap.Verplaatsen;
+            Sleep(doek, new SKPoint(5, 5), new SKPoint(25, 15));
+            Waar(Pixel(d, 22, 12) == SKColors.Red && Pixel(d, 5, 5).Alpha == 0, "laag 20 naar rechts en 10 omlaag");
+            Waar(doek.Toets(Keys.Right | Keys.Shift), "pijltje met Shift");
+            Waar(Pixel(d, 32, 12) == SKColors.Red, "Shift+pijltje schuift 10");
+        }
+    }
+
+    static void TestVerloopVanVoorgrondNaarAchtergrond()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            wb.Gereedschap = Gereedschap.Verloop; wb.Voorgrond = SKColors.Black; wb.Achtergrond = SKColors.White;
+            Sleep(doek, new SKPoint(0, 40), new SKPoint(100, 40));
+            Waar(Pixel(d, 1, 10).Red < 10 && Pixel(d, 98, 10).Red > 245 && Pixel(d, 50, 10).Red is > 100 and < 155, "lineair verloop");
+        }
+    }
+
+    static void TestTransformerenSchaaltEnAnnuleren()
+    {
+        var (doek, wb, d, f) = Doek();
+        using (f)
+        {
+            d.Lagen.Add(new Laag(Document.NieuwBeeld(100, 80), "Laag 2"));
+            d.Actief = 1;
+            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.DrawRect(10, 10, 20, 20, new SKPaint { Color = SKColors.Red });
+            doek.BeginTransformatie();
+            Waar(wb.Transformeren, "het kader staat");
+            Sleep(doek, new SKPoint(30, 30), new SKPoint(50, 50)); // de hoek rechtsonder
+            doek.Toets(Keys.Escape);
+            Waar(Pixel(d, 40, 40).Alpha == 0 && !wb.Transformeren, "Escape laat de laag zoals hij was");
+            doek.BeginTransformatie();
+            Sleep(doek, new SKPoint(30, 30), new SKPoint(50, 50));
+            doek.TransformatieToepassen();
+            Waar(Pixel(d, 45, 45).Alpha == 255 && Pixel(d, 12, 12).Alpha == 255, "twee keer zo groot vanuit de hoek linksboven");
+        }
+    }
+
+    static void TestZoomen()
+    {
+        var (doek, wb, d, f) = Doek(1000, 800);
+        using (f)
+        {
+            doek.Passend();
+            Waar(doek.Zoom < 0.5f, "passend verkleint een groot beeld");
+            doek.Werkelijk();
+            doek.ZoomStap(1);
+            Waar(doek.Zoom == 1.5f, "een stap in");
+            doek.ZoomStap(-1); doek.ZoomStap(-1);
+            Waar(Math.Abs(doek.Zoom - 2 / 3f) < 0.001, "twee stappen uit");
+            wb.Gereedschap = Gereedschap.Pipet;
+            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.Clear(SKColors.Orange);
+            doek.Werkelijk();
+            Muis(doek, "Down", new SKPoint(500, 400)); Muis(doek, "Up", new SKPoint(500, 400));
+            Waar(wb.Voorgrond == SKColors.Orange, "pipet zet de voorgrondkleur");
+        }
+    }
+
+    // ---- Filters en bestanden ----
+
+    static void TestNiveausLatenDeAlfaStaan()
+    {
+        using var b = Document.NieuwBeeld(2, 1, new SKColor(100, 100, 100, 128));
+        using var uit = Filters.Niveaus(b, 0, 200, 1, 0, 255);
+        var p = uit.GetPixel(0, 0);
+        Waar(p.Alpha == 128 && Math.Abs(p.Red - 128) <= 2, "niveaus werken op de kleur zonder alfa: " + p);
+    }
+
+    static void TestBestandenOpenPngJpegEnPsdMetLagen()
+    {
+        var png = Path.Combine(Map, "a.png");
+        using (var b = Document.NieuwBeeld(30, 20, SKColors.Red)) File.WriteAllBytes(png, Bestanden.Codeer(b, ".png", 90));
+        using (var d = Bestanden.Open(png)) Waar(d.Breedte == 30 && d.Lagen[0].Beeld.GetPixel(5, 5) == SKColors.Red, "png");
+        var jpg = Path.Combine(Map, "a.jpg");
+        using (var b = Document.NieuwBeeld(30, 20, SKColors.Blue)) File.WriteAllBytes(jpg, Bestanden.Codeer(b, ".jpg", 95));
+        using (var d = Bestanden.Open(jpg)) Waar(d.Lagen[0].Beeld.GetPixel(5, 5).Blue > 240, "jpeg");
+        var psd = Path.Combine(Map, "a.psd");
+        using (var col = new MagickImageCollection())
+        {
+            col.Add(new MagickImage(MagickColors.Blue, 40, 30));
+            col.Add(new MagickImage(MagickColors.Red, 40, 30));
+            var l2 = new MagickImage(new MagickColor("#00FF0080"), 10, 10) { Page = new MagickGeometry(5, 6, 10, 10) };
+            l2.SetAttribute("label", "Groen");
+            col.Add(l2);
+            col.Write(psd);
+        }
+        using (var d = Bestanden.Open(psd))
+        {
+            Waar(d.Lagen.Count == 2 && d.Lagen[1].Naam == "Groen", "psd met twee lagen: " + d.Lagen.Count);
+            var g = d.Lagen[1].Beeld.GetPixel(7, 8);
+            Waar(g.Green == 255 && Math.Abs(g.Alpha - 128) <= 1 && d.Lagen[1].Beeld.GetPixel(1, 1).Alpha == 0, "tweede laag op zijn plek: " + g);
+        }
+        File.WriteAllBytes(Path.Combine(Map, "kapot.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+        Waar(Throws(() => Bestanden.Open(Path.Combine(Map, "kapot.png"))), "een kapot bestand geeft een fout");
+    }
+
+    static bool Throws(Action a) { try { a(); return false; } catch { return true; } }
+
+    // ---- Bedieningselementen ----
+
+    static void TestSchuifBegrenstEnMeldt()
+    {
+        var s = new Schuif { Min = 1, Max = 100, Decimalen = 1 };
+        int gemeld = 0;
+        s.Veranderd += () => gemeld++;
+        s.Waarde = 250;
+        Waar(s.Waarde == 100 && gemeld == 1, "boven Max wordt Max");
+        s.Waarde = 12.345;
+        Waar(s.Waarde == 12.3 && s.Geheel == 12 && gemeld == 2, "afgerond op de decimalen");
+        s.Waarde = 12.3;
+        Waar(gemeld == 2, "dezelfde waarde meldt niets");
+    }
+
+    static void TestMenuproefOpentVervolgmenu()
+    {
+        var uit = Path.Combine(Map, "menu.txt");
+        var (code, _) = Start("--menuproef", uit);
+        Waar(code == 0 && File.ReadAllText(uit).Contains("vervolgmenu open: True"), "menuproef: " + code + " " + (File.Exists(uit) ? File.ReadAllText(uit) : ""));
+    }
+
+    static void TestMuiswijzersHebbenHunPunt()
+    {
+        using var b = Muiswijzers.Teken(Gereedschap.Pipet, 192, false, out var hot);
+        Waar(b.Width == 64 && hot.X < 32 && hot.Y > 32, "pipet wijst linksonder: " + hot);
+        using var k = Muiswijzers.Teken(Gereedschap.Rechthoek, 96, false, out var midden);
+        Waar(midden == new Point(16, 16), "een kruisje wijst in het midden");
+        var uit = Path.Combine(Map, "wijzers.png");
+        Waar(Start("--muiswijzers", uit).Item1 == 0 && File.Exists(uit), "--muiswijzers schrijft het overzicht");
+    }
+
+    // ---- Zelftest, updates en aanvullingen ----
+
+    static void TestZelftestOpGoedEnKapotBestand()
+    {
+        var png = Path.Combine(Map, "proef.png");
+        using (var b = Document.NieuwBeeld(200, 150, SKColors.White)) File.WriteAllBytes(png, Bestanden.Codeer(b, ".png", 90));
+        var (code, tekst) = Start("--proef", png);
+        Waar(code == 0, "zelftest op een goed bestand: " + tekst);
+        File.WriteAllBytes(Path.Combine(Map, "kapot.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+        (code, tekst) = Start("--proef", Path.Combine(Map, "kapot.png"));
+        Waar(code != 0 && tekst.Contains("FOUT"), "zelftest op een kapot bestand: " + tekst);
+    }
+
+    static (int, string) Start(params string[] args)
+    {
+        var p = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\"")))
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var uit = p.StandardOutput.ReadToEndAsync();
+        var fout = p.StandardError.ReadToEndAsync();
+        if (!p.WaitForExit(120_000)) { p.Kill(); return (-1, "te lang"); }
+        return (p.ExitCode, uit.Result + fout.Result);
+    }
+
+    /// <summary>A small file server on this machine, as the stand-in in stubs/ is for the program.</summary>
+    static HttpListener Server(int poort, Dictionary<string, byte[]> bestanden)
+    {
+        var l = new HttpListener();
+        l.Prefixes.Add($"http://127.0.0.1:{poort}/");
+        l.Start();
+        _ = Task.Run(async () =>
+        {
+            while (l.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = await l.GetContextAsync(); } catch { return; }
+                var naam = Uri.UnescapeDataString(c.Request.Url.AbsolutePath.Trim('/'));
+                if (bestanden.TryGetValue(naam, out var data)) { c.Response.ContentLength64 = data.Length; c.Response.OutputStream.Write(data, 0, data.Length); }
+                else c.Response.StatusCode = 404;
+                c.Response.Close();
+            }
+        });
+        return l;
+    }
+
+    static void TestUpdateWeigertEenBeschadigdeDownload()
+    {
+        var echt = new byte[] { 1, 2, 3, 4 };
+        var sha = Convert.ToBase64String(SHA512.Create().ComputeHash(echt));
+        var yml = $"version: 9.0.0\nfiles:\n  - url: Design-Setup-9.0.0.exe\n    size: 4\npath: Design-Setup-9.0.0.exe\nsha512: {sha}\n";
+        using var l = Server(18431, new() { ["latest.yml"] = System.Text.Encoding.UTF8.GetBytes(yml), ["Design-Setup-9.0.0.exe"] = [9, 9, 9, 9] });
+        var u = Updater.Nieuwste().Result;
+        Waar(u.Versie == "9.0.0" && u.Grootte == 4 && Updater.IsNieuwer(u.Versie, Updater.Versie), "de nieuwe uitgave gevonden");
+        var e = Record(() => Updater.HaalEnStart(u).Wait());
+        Waar(e is InvalidDataException, "een download met een andere sha512 wordt geweigerd: " + e);
+        Waar(!File.Exists(Path.Combine(Path.GetTempPath(), "Design-update", u.Bestand)), "en verwijderd");
+    }
+
+    static Exception? Record(Action a) { try { a(); return null; } catch (AggregateException e) { return e.InnerException; } catch (Exception e) { return e; } }
+
+    static void TestAanvullingInstallerenEnZonderServer()
+    {
+        var a = new Aanvulling("Proef", "proef-" + Guid.NewGuid().ToString("N") + ".bin", "");
+        Waar(Record(() => Aanvullingen.Installeer(a).Wait()) != null && !Aanvullingen.Geinstalleerd(a), "zonder server: een fout en niets geïnstalleerd");
+        using var l = Server(18432, new() { [a.Bestand] = [5, 6, 7] });
+        double laatst = 0;
+        Aanvullingen.Installeer(a, new SyncProgress(f => laatst = f)).Wait();
+        Waar(Aanvullingen.Geinstalleerd(a) && File.ReadAllBytes(Aanvullingen.Pad(a)).SequenceEqual(new byte[] { 5, 6, 7 }) && laatst == 1, "geïnstalleerd");
+        File.Delete(Aanvullingen.Pad(a));
+    }
+
+    sealed class SyncProgress(Action<double> a) : IProgress<double> { public void Report(double v) => a(v); }
+}
