@@ -273,6 +273,30 @@ static class Program
                     doel = v;
                 var bmp = new Drawing.Bitmap(doel.Width, doel.Height);
                 doel.DrawToBitmap(bmp, new Drawing.Rectangle(0, 0, doel.Width, doel.Height));
+                // Mono's DrawToBitmap paints the form alone; there its controls are painted onto
+                // the picture here, each after its parent, the last in z-order first.
+                if (Type.GetType("Mono.Runtime") != null)
+                    using (var g = Drawing.Graphics.FromImage(bmp))
+                        TekenKinderen(g, doel, new Drawing.Rectangle(Drawing.Point.Empty, doel.ClientSize));
+                void TekenKinderen(Drawing.Graphics g, Forms.Control c, Drawing.Rectangle grens)
+                {
+                    for (int i = c.Controls.Count - 1; i >= 0; i--)
+                    {
+                        var k = c.Controls[i];
+                        if (!k.Visible) continue;
+                        var plek = new Drawing.Rectangle(doel.PointToClient(k.PointToScreen(Drawing.Point.Empty)), k.ClientSize);
+                        var binnen = Drawing.Rectangle.Intersect(grens, plek);
+                        if (binnen.IsEmpty) continue;
+                        var staat = g.Save();
+                        g.SetClip(binnen);
+                        g.TranslateTransform(plek.X, plek.Y);
+                        var pe = new Forms.PaintEventArgs(g, k.ClientRectangle);
+                        foreach (var naam in new[] { "OnPaintBackground", "OnPaintBackgroundInternal", "OnPaintInternal", "OnPaint" })
+                            typeof(Forms.Control).GetMethod(naam, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.Invoke(k, new object[] { pe });
+                        g.Restore(staat);
+                        TekenKinderen(g, k, binnen);
+                    }
+                }
                 bmp.Save(uit, Imaging.ImageFormat.Png);
                 Environment.Exit(0);
             };
