@@ -282,6 +282,24 @@ static class Proeven
         Waar(gemeld == 2, "dezelfde waarde meldt niets");
     }
 
+    static IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(k => Alle(k).Prepend(k));
+
+    static void TestDialoogGeeftDeInvoerDoor()
+    {
+        using var nieuw = new NieuwDialoog(1920, 1080);
+        nieuw.Show();
+        var velden = Alle(nieuw).OfType<TextBox>().ToList();
+        velden[0].Text = "640"; velden[1].Text = "480";
+        ((Knop)typeof(Dialoog).GetField("Ok", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(nieuw)).KlikVanuitCode();
+        Waar(nieuw.DialogResult == DialogResult.OK && nieuw.Breedte == 640 && nieuw.Hoogte == 480, "de getypte maat: " + nieuw.Breedte + "x" + nieuw.Hoogte);
+        using var export = new ExportDialoog("WebP", 85, k => k * 1000);
+        export.Show();
+        Alle(export).OfType<Schuif>().First().Waarde = 40;
+        var grootte = Alle(export).OfType<Label>().First(l => l.Text.StartsWith("Bestandsgrootte"));
+        for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 5000 && !grootte.Text.EndsWith("39 kB");) Application.DoEvents();
+        Waar(grootte.Text == "Bestandsgrootte: 39 kB", "de schuif verandert de geschatte grootte: " + grootte.Text);
+    }
+
     static void TestMenuproefOpentVervolgmenu()
     {
         var uit = Path.Combine(Map, "menu.txt");
