@@ -1,7 +1,6 @@
 // The tests of Design: each runs a job through the program's own code, as the program joins it,
 // and the run ends with the line "N passed, N failed". Run under Mono, with a display (xvfb-run).
 using System.Diagnostics;
-using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using Design;
@@ -18,6 +17,7 @@ static class Proeven
     {
         Program.StartMagick(); // before GDI+, as Program.Main does
         Directory.CreateDirectory(Map);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Map); // add-ons and installs go under Map
         // The update feed and the add-ons come from servers on this machine.
         Environment.SetEnvironmentVariable("DESIGN_UPDATES", "http://127.0.0.1:18431/");
         Environment.SetEnvironmentVariable("DESIGN_AANVULLINGEN", "http://127.0.0.1:18432/");
@@ -340,33 +340,25 @@ static class Proeven
         return (p.ExitCode, uit.Result + fout.Result);
     }
 
-    /// <summary>A small file server on this machine, as the stand-in in stubs/ is for the program.</summary>
-    static HttpListener Server(int poort, Dictionary<string, byte[]> bestanden)
+    static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "stubs"));
+
+    /// <summary>The stand-in download server from stubs/, serving a folder on this machine until disposed.</summary>
+    static IDisposable Server(string map, int poort, params string[] uitgave)
     {
-        var l = new HttpListener();
-        l.Prefixes.Add($"http://127.0.0.1:{poort}/");
-        l.Start();
-        _ = Task.Run(async () =>
-        {
-            while (l.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = await l.GetContextAsync(); } catch { return; }
-                var naam = Uri.UnescapeDataString(c.Request.Url.AbsolutePath.Trim('/'));
-                if (bestanden.TryGetValue(naam, out var data)) { c.Response.ContentLength64 = data.Length; c.Response.OutputStream.Write(data, 0, data.Length); }
-                else c.Response.StatusCode = 404;
-                c.Response.Close();
-            }
-        });
-        return l;
+        var p = Process.Start(new ProcessStartInfo("python3", $"\"{Stubs}/server.py\" \"{map}\" {poort} " + string.Join(" ", uitgave.Select(a => $"\"{a}\""))) { UseShellExecute = false })!;
+        for (int i = 0; i < 100 && Throws(() => new System.Net.Sockets.TcpClient("127.0.0.1", poort).Close()); i++) Thread.Sleep(100);
+        return new Gestart(p);
     }
+
+    sealed class Gestart(Process p) : IDisposable { public void Dispose() { p.Kill(); p.WaitForExit(); } }
 
     static void TestUpdateWeigertEenBeschadigdeDownload()
     {
-        var echt = new byte[] { 1, 2, 3, 4 };
-        var sha = Convert.ToBase64String(SHA512.Create().ComputeHash(echt));
-        var yml = $"version: 9.0.0\nfiles:\n  - url: Design-Setup-9.0.0.exe\n    size: 4\npath: Design-Setup-9.0.0.exe\nsha512: {sha}\n";
-        using var l = Server(18431, new() { ["latest.yml"] = System.Text.Encoding.UTF8.GetBytes(yml), ["Design-Setup-9.0.0.exe"] = [9, 9, 9, 9] });
+        var uitgave = Path.Combine(Map, "Design-Setup-9.0.0.exe");
+        File.WriteAllBytes(uitgave, [1, 2, 3, 4]);
+        var map = Path.Combine(Map, "uitgaven");
+        using var l = Server(map, 18431, uitgave, "9.0.0");
+        File.WriteAllBytes(Path.Combine(map, "Design-Setup-9.0.0.exe"), [9, 9, 9, 9]); // beschadigd op de server
         var u = Updater.Nieuwste().Result;
         Waar(u.Versie == "9.0.0" && u.Grootte == 4 && Updater.IsNieuwer(u.Versie, Updater.Versie), "de nieuwe uitgave gevonden");
         var e = Record(() => Updater.HaalEnStart(u).Wait());
@@ -378,13 +370,52 @@ static class Proeven
 
     static void TestAanvullingInstallerenEnZonderServer()
     {
-        var a = new Aanvulling("Proef", "proef-" + Guid.NewGuid().ToString("N") + ".bin", "");
+        var a = new Aanvulling("Proef", "proef.bin", "");
         Waar(Record(() => Aanvullingen.Installeer(a).Wait()) != null && !Aanvullingen.Geinstalleerd(a), "zonder server: een fout en niets geïnstalleerd");
-        using var l = Server(18432, new() { [a.Bestand] = [5, 6, 7] });
+        var map = Path.Combine(Map, "proef");
+        Directory.CreateDirectory(map);
+        File.WriteAllBytes(Path.Combine(map, a.Bestand), [5, 6, 7]);
+        using var l = Server(map, 18432);
         double laatst = 0;
         Aanvullingen.Installeer(a, new SyncProgress(f => laatst = f)).Wait();
         Waar(Aanvullingen.Geinstalleerd(a) && File.ReadAllBytes(Aanvullingen.Pad(a)).SequenceEqual(new byte[] { 5, 6, 7 }) && laatst == 1, "geïnstalleerd");
-        File.Delete(Aanvullingen.Pad(a));
+    }
+
+    static void TestOnderwerpSelecterenVraagtDeAanvullingEnSelecteert()
+    {
+        var map = Path.Combine(Map, "aanvullingen");
+        Directory.CreateDirectory(map);
+        Waar(Process.Start("/usr/bin/python3", $"\"{Stubs}/onderwerp-model.py\" \"{map}/{Aanvullingen.Onderwerp.Bestand}\"")!.WaitForExit(60_000), "het model uit stubs/");
+        using var l = Server(map, 18432);
+        var png = Path.Combine(Map, "vorm.png");
+        using (var b = Document.NieuwBeeld(300, 200, SKColors.White))
+        {
+            using (var c = new SKCanvas(b)) c.DrawCircle(150, 100, 60, new SKPaint { Color = new SKColor(32, 48, 64) });
+            File.WriteAllBytes(png, Bestanden.Codeer(b, ".png", 90));
+        }
+        using var v = new Hoofdvenster { ShowInTaskbar = false };
+        v.Show();
+        v.Proefdocument(png);
+        // The add-on dialog is modal: it is answered from within its own message loop, and a
+        // message about a failure is closed, so that the test ends.
+        using var klok = new System.Windows.Forms.Timer { Interval = 200 };
+        klok.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != v).ToList())
+                if (f is AanvullingDialoog dlg) ((Knop)typeof(Dialoog).GetField("Ok", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dlg)).KlikVanuitCode();
+                else f.Close();
+        };
+        klok.Start();
+        typeof(Hoofdvenster).GetMethod("OnderwerpSelecteren", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(v, null);
+        var d = v.ProefDoc!;
+        for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 60_000 && !d.HeeftSelectie;) Application.DoEvents();
+        var r = d.SelectieVak;
+        Waar(Aanvullingen.Geinstalleerd(Aanvullingen.Onderwerp) && Math.Abs(r.Left - 90) <= 2 && Math.Abs(r.Bottom - 160) <= 2, "de donkere vorm is de selectie: " + r);
+        d.Gewijzigd = false;
+        var uit = Path.Combine(Map, "uit.png");
+        Waar(Start("--onderwerp", png, uit).Item1 == 0, "--onderwerp");
+        using var u = SKBitmap.Decode(uit);
+        Waar(u.GetPixel(5, 5).Alpha == 0 && u.GetPixel(150, 100).Alpha == 255, "uitgeknipt op een doorzichtige achtergrond");
     }
 
     sealed class SyncProgress(Action<double> a) : IProgress<double> { public void Report(double v) => a(v); }
