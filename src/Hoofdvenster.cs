@@ -282,8 +282,8 @@ public sealed class Hoofdvenster : Form, IMessageFilter
         Sneltoetsen();
         Application.AddMessageFilter(this);
 
-        // Bar sizes are set in Load, after the window exists, so LogicalToDeviceUnits converts to
-        // the monitor's DPI. Example: 36 logical pixels become 54 device pixels at 150% scaling.
+        // Bar sizes are set in Load; Stijl.D converts them to the screen's DPI. Example: 36
+        // logical pixels become 54 device pixels at 150% scaling.
         Load += (_, _) =>
         {
             // Maten in schermpixels.
