@@ -71,6 +71,15 @@ static class Proeven
 
     static SKColor Pixel(Document d, int x, int y) => d.ActieveLaag.Beeld.GetPixel(x, y);
 
+    /// <summary>Voegt een tweede laag toe, maakt hem actief en tekent er een rood vak op.</summary>
+    static void RodeLaag(Document d, SKRect vak)
+    {
+        d.Lagen.Add(new Laag(Document.NieuwBeeld(100, 80), "Laag 2"));
+        d.Actief = 1;
+        using var c = new SKCanvas(d.ActieveLaag.Bewerkbaar());
+        c.DrawRect(vak, new SKPaint { Color = SKColors.Red });
+    }
+
     static void TestPenseelVerftInVoorgrondEnTerugHaaltWeg()
     {
         var (doek, wb, d, f) = Doek();
@@ -165,9 +174,7 @@ static class Proeven
         var (doek, wb, d, f) = Doek();
         using (f)
         {
-            d.Lagen.Add(new Laag(Document.NieuwBeeld(100, 80), "Laag 2"));
-            d.Actief = 1;
-            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.DrawRect(0, 0, 10, 10, new SKPaint { Color = SKColors.Red });
+            RodeLaag(d, SKRect.Create(0, 0, 10, 10));
             wb.Gereedschap = Gereedschap.Verplaatsen;
             Sleep(doek, new SKPoint(5, 5), new SKPoint(25, 15));
             Waar(Pixel(d, 22, 12) == SKColors.Red && Pixel(d, 5, 5).Alpha == 0, "laag 20 naar rechts en 10 omlaag");
@@ -192,9 +199,7 @@ static class Proeven
         var (doek, wb, d, f) = Doek();
         using (f)
         {
-            d.Lagen.Add(new Laag(Document.NieuwBeeld(100, 80), "Laag 2"));
-            d.Actief = 1;
-            using (var c = new SKCanvas(d.ActieveLaag.Bewerkbaar())) c.DrawRect(10, 10, 20, 20, new SKPaint { Color = SKColors.Red });
+            RodeLaag(d, SKRect.Create(10, 10, 20, 20));
             doek.BeginTransformatie();
             Waar(wb.Transformeren, "het kader staat");
             Sleep(doek, new SKPoint(30, 30), new SKPoint(50, 50)); // de hoek rechtsonder
@@ -265,7 +270,7 @@ static class Proeven
         Waar(Throws(() => Bestanden.Open(Path.Combine(Map, "kapot.png"))), "een kapot bestand geeft een fout");
     }
 
-    static bool Throws(Action a) { try { a(); return false; } catch { return true; } }
+    static bool Throws(Action a) => Record(a) != null;
 
     // ---- Bedieningselementen ----
 
@@ -284,13 +289,16 @@ static class Proeven
 
     static IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(k => Alle(k).Prepend(k));
 
+    /// <summary>The dialog's OK button, which Dialoog keeps to itself.</summary>
+    static Knop Ok(Dialoog d) => (Knop)typeof(Dialoog).GetField("Ok", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(d);
+
     static void TestDialoogGeeftDeInvoerDoor()
     {
         using var nieuw = new NieuwDialoog(1920, 1080);
         nieuw.Show();
         var velden = Alle(nieuw).OfType<TextBox>().ToList();
         velden[0].Text = "640"; velden[1].Text = "480";
-        ((Knop)typeof(Dialoog).GetField("Ok", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(nieuw)).KlikVanuitCode();
+        Ok(nieuw).KlikVanuitCode();
         Waar(nieuw.DialogResult == DialogResult.OK && nieuw.Breedte == 640 && nieuw.Hoogte == 480, "de getypte maat: " + nieuw.Breedte + "x" + nieuw.Hoogte);
         using var export = new ExportDialoog("WebP", 85, k => k * 1000);
         export.Show();
@@ -402,7 +410,7 @@ static class Proeven
         klok.Tick += (_, _) =>
         {
             foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != v).ToList())
-                if (f is AanvullingDialoog dlg) ((Knop)typeof(Dialoog).GetField("Ok", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dlg)).KlikVanuitCode();
+                if (f is AanvullingDialoog dlg) Ok(dlg).KlikVanuitCode();
                 else f.Close();
         };
         klok.Start();
