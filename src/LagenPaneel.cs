@@ -480,11 +480,13 @@ public sealed class LagenPaneel : Panel
             // Each box keeps its own reference, because a newer box can replace _hernoem before
             // this one closes.
             var doos = _hernoem;
+            var klaar = false;
             void Klaar(bool bewaar)
             {
-                // Enter closes the box and its removal can fire LostFocus, so a second call must
-                // do nothing.
-                if (doos.IsDisposed) return;
+                // Enter closes the box and its removal can fire LostFocus (under Mono before the
+                // box counts as disposed), so a second call must do nothing.
+                if (klaar || doos.IsDisposed) return;
+                klaar = true;
                 // Blank or unchanged names are discarded without an undo step; names are stored
                 // trimmed.
                 if (bewaar && doos.Text.Trim() != "" && doos.Text != l.Naam && Doc is not null)

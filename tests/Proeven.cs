@@ -308,6 +308,28 @@ static class Proeven
         Waar(grootte.Text == "Bestandsgrootte: 39 kB", "de schuif verandert de geschatte grootte: " + grootte.Text);
     }
 
+    static void Toets(Control c, Keys k) => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [new KeyEventArgs(k)]);
+
+    static void TestLaagHernoemenMetEnterEnEscape()
+    {
+        using var f = new Form { ClientSize = new Size(300, 400) };
+        var p = new LagenPaneel { Dock = DockStyle.Fill };
+        f.Controls.Add(p);
+        f.Show();
+        var d = Document.Nieuw(100, 80, SKColors.White);
+        p.Document = d;
+        foreach (var (toets, naam) in new[] { (Keys.Escape, "Achtergrond"), (Keys.Enter, "Lucht") })
+        {
+            p.Hernoem();
+            var doos = Alle(p).OfType<TextBox>().Single(t => t.Text == "Achtergrond");
+            doos.Focus();
+            doos.Text = "Lucht";
+            Toets(doos, toets);
+            Application.DoEvents();
+            Waar(d.Lagen[0].Naam == naam && doos.IsDisposed, toets + ": " + d.Lagen[0].Naam);
+        }
+    }
+
     static void TestMenuproefOpentVervolgmenu()
     {
         var uit = Path.Combine(Map, "menu.txt");
