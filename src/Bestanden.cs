@@ -271,8 +271,8 @@ public static partial class Bestanden
                 },
             };
 
-            // Only the exact attribute value "0" hides a layer.
-            if (frame.GetAttribute("psd:layer.visible") == "0")
+            // Only the exact artifact value "0" hides a layer.
+            if (frame.GetArtifact("psd:layer.visible") == "0")
                 laag.Zichtbaar = false;
             // The opacity attribute is read on a 0–255 scale: 128 gives about 0.502. A missing or
             // unparseable value leaves Dekking at the Laag default.

@@ -189,7 +189,7 @@ public sealed class OmzetDialoog : Dialoog
         {
             Fout(_map, "Die map kan niet worden gemaakt: " + ex.Message); return false;
         }
-        _inst.LaatsteOmzetMap = null;
+        _inst.LaatsteOmzetMap = doel;
         // Quality is stored per extension, so choosing that format later restores this value.
         _inst.Kwaliteit[Ext] = _kwaliteit.Geheel;
         _inst.LaatsteWebFormaat = Ext;

@@ -258,16 +258,41 @@ static class Proeven
             var l2 = new MagickImage(new MagickColor("#00FF0080"), 10, 10) { Page = new MagickGeometry(5, 6, 10, 10) };
             l2.SetAttribute("label", "Groen");
             col.Add(l2);
+            col.Add(new MagickImage(MagickColors.Yellow, 40, 30));
             col.Write(psd);
         }
+        // Magick.NET writes every layer visible: the last layer record gets the hidden flag (bit 1).
+        var ruw = File.ReadAllBytes(psd);
+        ruw[new string(ruw.Select(b => (char)b).ToArray()).LastIndexOf("8BIM", StringComparison.Ordinal) + 10] |= 2;
+        File.WriteAllBytes(psd, ruw);
         using (var d = Bestanden.Open(psd))
         {
-            Waar(d.Lagen.Count == 2 && d.Lagen[1].Naam == "Groen", "psd met twee lagen: " + d.Lagen.Count);
+            Waar(d.Lagen.Count == 3 && d.Lagen[1].Naam == "Groen", "psd met drie lagen: " + d.Lagen.Count);
+            Waar(d.Lagen[0].Zichtbaar && d.Lagen[1].Zichtbaar && !d.Lagen[2].Zichtbaar, "de verborgen laag blijft verborgen");
             var g = d.Lagen[1].Beeld.GetPixel(7, 8);
             Waar(g.Green == 255 && Math.Abs(g.Alpha - 128) <= 1 && d.Lagen[1].Beeld.GetPixel(1, 1).Alpha == 0, "tweede laag op zijn plek: " + g);
         }
         File.WriteAllBytes(Path.Combine(Map, "kapot.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
         Waar(Throws(() => Bestanden.Open(Path.Combine(Map, "kapot.png"))), "een kapot bestand geeft een fout");
+    }
+
+    static void TestBestandenOmzettenOnthoudtDeMap()
+    {
+        var png = Path.Combine(Map, "om.png");
+        using (var b = Document.NieuwBeeld(30, 20, SKColors.Red)) File.WriteAllBytes(png, Bestanden.Codeer(b, ".png", 90));
+        var inst = new Instellingen();
+        var doel = Path.Combine(Map, "webp");
+        using (var dlg = new OmzetDialoog(inst, [png]))
+        {
+            dlg.Show();
+            Alle(dlg).OfType<TextBox>().Single(t => t.Text == Path.Combine(Map, "omgezet")).Text = doel;
+            Ok(dlg).KlikVanuitCode();
+            for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 10_000 && Ok(dlg).Text != "Sluiten";) Application.DoEvents();
+            using var uit = SKBitmap.Decode(Path.Combine(doel, "om.webp"));
+            Waar(uit?.GetPixel(5, 5).Red > 240, "omgezet naar WebP");
+        }
+        using var weer = new OmzetDialoog(inst);
+        Waar(Alle(weer).OfType<TextBox>().Any(t => t.Text == doel), "de volgende keer staat de map er weer");
     }
 
     static bool Throws(Action a) => Record(a) != null;
