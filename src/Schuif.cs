@@ -31,14 +31,17 @@ public sealed class Schuif : Getekend
     {
         Cursor = Cursors.Hand;
         _getal.Invoer.Text = Tekst();
-        _getal.Invoer.KeyDown += (_, e) =>
-        {
-            if (e.KeyCode != Keys.Enter) return;
-            e.SuppressKeyPress = true;
-            Lees();
-        };
+        // Enter is read in ProcessKeyPreview, before a dialog takes the key.
+        _getal.Invoer.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.SuppressKeyPress = true; };
         _getal.Invoer.LostFocus += (_, _) => Lees();
         Controls.Add(_getal);
+    }
+
+    /// <summary>A dialog takes Enter before the box sees it (KeyPreview), so the typed number is read here.</summary>
+    protected override bool ProcessKeyPreview(ref Message m)
+    {
+        if (m.Msg == 0x100 && (Keys)(int)m.WParam == Keys.Enter) Lees();
+        return base.ProcessKeyPreview(ref m);
     }
 
     public int Decimalen { get => _decimalen; set { _decimalen = value; _getal.Invoer.Text = Tekst(); } }

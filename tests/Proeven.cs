@@ -317,6 +317,10 @@ static class Proeven
     /// <summary>The dialog's OK button, which Dialoog keeps to itself.</summary>
     static Knop Ok(Dialoog d) => (Knop)typeof(Dialoog).GetField("Ok", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(d);
 
+    /// <summary>A key press as it reaches a control: through its parents' previews, then its own KeyDown.</summary>
+    static void Toets(Control c, Keys k) => typeof(Control).GetMethod("ProcessKeyMessage", BindingFlags.Instance | BindingFlags.NonPublic)!
+        .Invoke(c, [Message.Create(c.Handle, 0x100, (IntPtr)k, IntPtr.Zero)]);
+
     static void TestDialoogGeeftDeInvoerDoor()
     {
         using var nieuw = new NieuwDialoog(1920, 1080);
@@ -331,9 +335,11 @@ static class Proeven
         var grootte = Alle(export).OfType<Label>().First(l => l.Text.StartsWith("Bestandsgrootte"));
         for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 5000 && !grootte.Text.EndsWith("39 kB");) Application.DoEvents();
         Waar(grootte.Text == "Bestandsgrootte: 39 kB", "de schuif verandert de geschatte grootte: " + grootte.Text);
+        Alle(export).OfType<TextBox>().Single().Text = "60";
+        Toets(Alle(export).OfType<TextBox>().Single(), Keys.Enter);
+        Waar(export.DialogResult == DialogResult.OK && export.Kwaliteit == 60, "een getypte kwaliteit telt bij Enter: " + export.Kwaliteit);
     }
 
-    static void Toets(Control c, Keys k) => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [new KeyEventArgs(k)]);
 
     static void TestLaagHernoemenMetEnterEnEscape()
     {
