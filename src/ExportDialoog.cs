@@ -17,6 +17,8 @@ public sealed class ExportDialoog : Dialoog
     private int _teller;
     public int Kwaliteit => _kwaliteit.Geheel;
     private readonly System.Windows.Forms.Timer _wacht = new() { Interval = 200 };
+    /// <summary>All measurements started; the caller's image must outlive them.</summary>
+    private Task _meting = Task.CompletedTask;
 
 
     public ExportDialoog(string formaat, int kwaliteit, Func<int, long> meet) :
@@ -44,11 +46,16 @@ public sealed class ExportDialoog : Dialoog
             _grootte.Text = "Bestandsgrootte: wordt berekend...";
             // meet runs off the UI thread. The quality is copied into k first, so the task does
             // not read the slider.
-            var bytes = await Task.Run(() => _meet(k));
+            var meting = Task.Run(() => _meet(k));
+            _meting = Task.WhenAll(_meting, meting);
+            var bytes = await meting;
             // Alleen als er intussen geen nieuwere meting is begonnen, anders is dit cijfer gedateerd.
             if (mijn == _teller && !IsDisposed) _grootte.Text = "Bestandsgrootte: " + Bytes(bytes);
         };
         Shown += (_, _) => _wacht.Start();
+        // Once closed, no new measurement starts, and those running end before the caller frees
+        // the image it reads.
+        FormClosed += (_, _) => { _wacht.Stop(); _meting.Wait(); };
         Ok.Text = "Opslaan";
     }
 

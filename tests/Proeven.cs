@@ -341,6 +341,28 @@ static class Proeven
     }
 
 
+    static void TestExportMeetNietMeerNaHetSluiten()
+    {
+        int gestart = 0, bezig = 0;
+        var export = new ExportDialoog("JPEG", 90, k =>
+        {
+            Interlocked.Increment(ref gestart); Interlocked.Increment(ref bezig);
+            Thread.Sleep(300);
+            Interlocked.Decrement(ref bezig);
+            return k;
+        });
+        export.Show();
+        var schuif = Alle(export).OfType<Schuif>().First();
+        schuif.Waarde = 40;
+        for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 5000 && bezig == 0;) Application.DoEvents();
+        schuif.Waarde = 50;
+        export.Close();
+        var n = gestart;
+        Waar(n > 0 && bezig == 0, "een lopende meting is klaar voordat de aanroeper het beeld weggooit");
+        for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 500;) Application.DoEvents();
+        Waar(gestart == n, "na het sluiten begint geen meting meer");
+    }
+
     static void TestLaagHernoemenMetEnterEnEscape()
     {
         using var f = new Form { ClientSize = new Size(300, 400) };
