@@ -215,9 +215,49 @@ public static partial class Filters
         if (straal <= 0) return bron.Copy();
         // The radius is halved and used as the blur sigma on both axes.
         float s = (float)(straal / 2);
+        if (s < 1) return KleinVervagen(bron, s);
         using var f = SKImageFilter.CreateBlur(s, s, SKShaderTileMode.Clamp);
         using var p = new SKPaint { ImageFilter = f };
         return Teken(bron, p);
+    }
+
+    /// <summary>
+    /// Skia's blur leaves a sigma below 1 unblurred, so such a sigma is done here: the Gaussian
+    /// kernel, reaching 3 sigma from the centre, goes first along the rows and then along the
+    /// columns, with the edge pixels repeated beyond the image as Skia's blur does.
+    /// </summary>
+    private static unsafe SKBitmap KleinVervagen(SKBitmap bron, double s)
+    {
+        int r = (int)Math.Ceiling(3 * s), b = bron.Width, h = bron.Height, rij = bron.RowBytes;
+        var kern = Enumerable.Range(-r, 2 * r + 1).Select(i => Math.Exp(-i * i / (2 * s * s))).ToArray();
+        var som = kern.Sum();
+        using var tussen = bron.Copy();
+        var uit = bron.Copy();
+        Pas((byte*)bron.GetPixels(), (byte*)tussen.GetPixels(), true);
+        Pas((byte*)tussen.GetPixels(), (byte*)uit.GetPixels(), false);
+        return uit;
+
+        // stap is the distance in bytes to the next pixel in the pass's direction, lengte the
+        // number of pixels that way. All four bytes of a pixel are weighted, alpha included.
+        void Pas(byte* van, byte* naar, bool langsRij) => Parallel.For(0, h, y =>
+        {
+            long stap = langsRij ? 4 : rij;
+            int lengte = langsRij ? b : h;
+            for (int x = 0; x < b; x++)
+            {
+                byte* p = van + (long)y * rij + x * 4;
+                int plek = langsRij ? x : y;
+                double t0 = 0, t1 = 0, t2 = 0, t3 = 0;
+                for (int j = -r; j <= r; j++)
+                {
+                    byte* q = p + (Math.Clamp(plek + j, 0, lengte - 1) - plek) * stap;
+                    t0 += kern[j + r] * q[0]; t1 += kern[j + r] * q[1]; t2 += kern[j + r] * q[2]; t3 += kern[j + r] * q[3];
+                }
+                byte* n = naar + (long)y * rij + x * 4;
+                n[0] = (byte)Math.Round(t0 / som); n[1] = (byte)Math.Round(t1 / som);
+                n[2] = (byte)Math.Round(t2 / som); n[3] = (byte)Math.Round(t3 / som);
+            }
+        });
     }
 
     /// <summary>Bewegingsvervaging — het beeld wordt veelmaals verschoven in een richting.</summary>

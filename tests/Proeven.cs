@@ -242,6 +242,16 @@ static class Proeven
         Waar(p.Alpha == 128 && Math.Abs(p.Red - 128) <= 2, "niveaus werken op de kleur zonder alfa: " + p);
     }
 
+    static void TestVerscherpenEnVervagenOpEenRand()
+    {
+        using var b = Document.NieuwBeeld(40, 10, new SKColor(128, 128, 128));
+        using (var c = new SKCanvas(b)) c.DrawRect(20, 0, 20, 10, new SKPaint { Color = SKColors.Blue });
+        using var scherp = Filters.Verscherpen(b, 60, 1, 0); // Filter > Verscherpen > Verscherpen
+        Waar(scherp.GetPixel(19, 5).Red > 128 && scherp.GetPixel(0, 9) == b.GetPixel(0, 9), "het grijs naast blauw wordt lichter, het vlak blijft, ook in de hoek: " + scherp.GetPixel(19, 5));
+        using var vaag = Filters.Vervagen(b, 1);
+        Waar(vaag.GetPixel(19, 5).Blue > 128 && vaag.GetPixel(0, 9) == b.GetPixel(0, 9), "straal 1 mengt de rand: " + vaag.GetPixel(19, 5));
+    }
+
     static void TestBestandenOpenPngJpegEnPsdMetLagen()
     {
         var png = Path.Combine(Map, "a.png");
