@@ -145,8 +145,9 @@ public class Dialoog : Form
     };
 
     /// <summary>Losse regel in grijze letters, bijvoorbeeld om iets uit te leggen</summary>
-    protected void Tekst(string tekst, bool sub = false) =>
-        Rooster.Controls.Add(new Label
+    protected void Tekst(string tekst, bool sub = false)
+    {
+        var label = new Label
         {
             Text = tekst,
             AutoSize = true,
@@ -154,7 +155,12 @@ public class Dialoog : Form
             ForeColor = sub ? Stijl.Sub : Stijl.Tekst,
             Font = Stijl.Letter(sub ? 9f : 9.75f),
             Margin = new(0, 0, 0, D(16))
-        });
+        };
+        // Mono reports a wrapped AutoSize label's preferred size as one unwrapped line, which made
+        // the dialog too short for it; the label's own measure at width Breed is what Windows gives.
+        label.MinimumSize = new Size(Breed, label.GetPreferredSize(new Size(Breed, 0)).Height);
+        Rooster.Controls.Add(label);
+    }
 
     /// <summary>Een kop met daaronder een invoerveld. Geeft het invoerveld terug.</summary>
     protected TextBox Invoer(string label, string waarde = "", string eenheid = "", int? breed = null)

@@ -351,6 +351,25 @@ static class Proeven
     }
 
 
+    static void TestSneltoetsenTonenAlleTekst()
+    {
+        using var v = new Hoofdvenster { ShowInTaskbar = false };
+        v.Show();
+        // The list is a modal message: it is measured and closed from within its own message loop.
+        int tekstOnder = 0, knoppenBoven = 0;
+        using var klok = new System.Windows.Forms.Timer { Interval = 200 };
+        klok.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<Melding>().FirstOrDefault() is not { } m) return;
+            var l = Alle(m).OfType<Label>().Single(k => k.Text.StartsWith("Gereedschappen"));
+            (tekstOnder, knoppenBoven) = (l.Bottom, Ok(m).Parent!.Top); // Rooster, the label's parent, starts at 0,0
+            m.Close();
+        };
+        klok.Start();
+        typeof(Hoofdvenster).GetMethod("Sneltoetsenlijst", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(v, null);
+        Waar(tekstOnder > 0 && tekstOnder <= knoppenBoven, $"de hele tekst staat boven de knoppen: {tekstOnder} > {knoppenBoven}");
+    }
+
     static void TestExportMeetNietMeerNaHetSluiten()
     {
         int gestart = 0, bezig = 0;
