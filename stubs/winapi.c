@@ -1,10 +1,11 @@
 /*
  * Stand-in for the Windows libraries that src/ calls directly (user32, gdi32, dwmapi, dwrite),
- * which do not exist under Mono on Linux. Design.exe.config maps those DLL names to this library
- * on Linux only. Each function answers as Windows does when it has nothing to do: no font is
- * made, no message is handled, no window is a child, no DirectWrite factory exists. The callers
- * then go on along their own paths: the text box keeps the font WinForms gave it, and Lettertypen
- * falls back to SkiaSharp's lookups.
+ * which do not exist under Mono on Linux. The build puts it beside the exe as libuser32.so,
+ * libdwmapi.so and libdwrite.so, which Mono finds for those DLL names by itself, and as
+ * libwinapi.so, to which Design.exe.config maps gdi32 on Linux only. Each function answers as
+ * Windows does when it has nothing to do: no font is made, no message is handled, no window is a
+ * child, no DirectWrite factory exists. The callers then go on along their own paths: the text box
+ * keeps the font WinForms gave it, and Lettertypen falls back to SkiaSharp's lookups.
  */
 #include <stddef.h>
 #include <stdint.h>

@@ -442,14 +442,30 @@ static class Proeven
         Waar(code != 0 && tekst.Contains("FOUT"), "zelftest op een kapot bestand: " + tekst);
     }
 
-    static (int, string) Start(params string[] args)
+    static (int, string) Start(params string[] args) => StartAls(Exe, args);
+
+    static (int, string) StartAls(string exe, params string[] args)
     {
-        var p = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\"")))
+        var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\"")))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         var uit = p.StandardOutput.ReadToEndAsync();
         var fout = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(120_000)) { p.Kill(); return (-1, "te lang"); }
         return (p.ExitCode, uit.Result + fout.Result);
+    }
+
+    static void TestEenKopieZonderEigenConfigToontVensters()
+    {
+        // As the installer copy and a downloaded update: another exe name, so no exe config.
+        var kopie = Path.Combine(AppContext.BaseDirectory, "Design-kopie.exe");
+        File.Copy(Exe, kopie, true);
+        var uit = Path.Combine(Map, "installeren.png");
+        try
+        {
+            var (code, tekst) = StartAls(kopie, "--plaatje", uit, "--dialoog", "installeren");
+            Waar(code == 0 && File.Exists(uit), "het installatievenster: " + tekst);
+        }
+        finally { File.Delete(kopie); }
     }
 
     static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "stubs"));
