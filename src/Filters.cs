@@ -251,7 +251,8 @@ public static partial class Filters
                 for (int j = -r; j <= r; j++)
                 {
                     byte* q = p + (Math.Clamp(plek + j, 0, lengte - 1) - plek) * stap;
-                    t0 += kern[j + r] * q[0]; t1 += kern[j + r] * q[1]; t2 += kern[j + r] * q[2]; t3 += kern[j + r] * q[3];
+                    double w = kern[j + r];
+                    t0 += w * q[0]; t1 += w * q[1]; t2 += w * q[2]; t3 += w * q[3];
                 }
                 byte* n = naar + (long)y * rij + x * 4;
                 n[0] = (byte)Math.Round(t0 / som); n[1] = (byte)Math.Round(t1 / som);

@@ -37,7 +37,9 @@ public sealed class Schuif : Getekend
         Controls.Add(_getal);
     }
 
-    /// <summary>A dialog takes Enter before the box sees it (KeyPreview), so the typed number is read here.</summary>
+    /// <summary>
+    /// A dialog takes Enter before the box sees it (KeyPreview), so the typed number is read here.
+    /// </summary>
     protected override bool ProcessKeyPreview(ref Message m)
     {
         if (m.Msg == 0x100 && (Keys)(int)m.WParam == Keys.Enter) Lees();
