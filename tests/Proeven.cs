@@ -350,7 +350,6 @@ static class Proeven
         Waar(export.DialogResult == DialogResult.OK && export.Kwaliteit == 60, "een getypte kwaliteit telt bij Enter: " + export.Kwaliteit);
     }
 
-
     static void TestSneltoetsenTonenAlleTekst()
     {
         using var v = new Hoofdvenster { ShowInTaskbar = false };
