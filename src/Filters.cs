@@ -231,6 +231,7 @@ public static partial class Filters
         int r = (int)Math.Ceiling(3 * s), b = bron.Width, h = bron.Height, rij = bron.RowBytes;
         var kern = Enumerable.Range(-r, 2 * r + 1).Select(i => Math.Exp(-i * i / (2 * s * s))).ToArray();
         var som = kern.Sum();
+        for (int i = 0; i < kern.Length; i++) kern[i] /= som;
         using var tussen = bron.Copy();
         var uit = bron.Copy();
         Pas((byte*)bron.GetPixels(), (byte*)tussen.GetPixels(), true);
@@ -255,8 +256,8 @@ public static partial class Filters
                     t0 += w * q[0]; t1 += w * q[1]; t2 += w * q[2]; t3 += w * q[3];
                 }
                 byte* n = naar + (long)y * rij + x * 4;
-                n[0] = (byte)Math.Round(t0 / som); n[1] = (byte)Math.Round(t1 / som);
-                n[2] = (byte)Math.Round(t2 / som); n[3] = (byte)Math.Round(t3 / som);
+                n[0] = (byte)Math.Round(t0); n[1] = (byte)Math.Round(t1);
+                n[2] = (byte)Math.Round(t2); n[3] = (byte)Math.Round(t3);
             }
         });
     }
