@@ -345,8 +345,9 @@ static class Proeven
         var grootte = Alle(export).OfType<Label>().First(l => l.Text.StartsWith("Bestandsgrootte"));
         for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 5000 && !grootte.Text.EndsWith("39 kB");) Application.DoEvents();
         Waar(grootte.Text == "Bestandsgrootte: 39 kB", "de schuif verandert de geschatte grootte: " + grootte.Text);
-        Alle(export).OfType<TextBox>().Single().Text = "60";
-        Toets(Alle(export).OfType<TextBox>().Single(), Keys.Enter);
+        var vak = Alle(export).OfType<TextBox>().Single();
+        vak.Text = "60";
+        Toets(vak, Keys.Enter);
         Waar(export.DialogResult == DialogResult.OK && export.Kwaliteit == 60, "een getypte kwaliteit telt bij Enter: " + export.Kwaliteit);
     }
 
