@@ -4,7 +4,7 @@
  * ms timer; when it fires, Bereken scales, encodes and decodes the source on a background task and
  * hands the decoded image to Voorbeeldvak, which shows the source instead while the mouse is held
  * down. A counter numbers each run so only the newest updates the dialog, and Controleer finishes
- * only once a run has produced bytes, storing the choices for next time.
+ * only once a run has produced bytes for the current choices, storing them for next time.
  */
 using SkiaSharp;
 
@@ -31,7 +31,7 @@ public sealed class WebDialoog : Dialoog
     private int _teller;                       // nummert de berekeningen; alleen de laatste telt mee
     private bool _bezig;
 
-    /// <summary>De gecodeerde bytes van het laatst berekende resultaat.</summary>
+    /// <summary>De gecodeerde bytes voor de huidige keuzes; null tot die berekend zijn.</summary>
     public byte[]? Resultaat { get; private set; }
     /// <summary>De gekozen extensie, met de punt.</summary>
     public string Ext => Formaten[_formaat.Index].Uit;
@@ -139,7 +139,8 @@ public sealed class WebDialoog : Dialoog
         // The first run starts as soon as the dialog is shown, without waiting for the timer.
         Shown += (_, _) => Bereken();
         FormClosed += (_, _) => _vak.Opruimen();
-        void Later() { wacht.Stop(); wacht.Start(); }
+        // Bytes made for the earlier choices no longer count once a choice changes.
+        void Later() { wacht.Stop(); wacht.Start(); Resultaat = null; }
     }
 
     /// <summary>De gekozen maat, begrensd op het bronformaat.</summary>
@@ -199,7 +200,8 @@ public sealed class WebDialoog : Dialoog
 
     protected override bool Controleer()
     {
-        // Finishing is refused while a run is computing or before any run has produced bytes.
+        // Finishing is refused while a run is computing or before a run has produced bytes for the
+        // current choices.
         if (_bezig || Resultaat is null) return false;
         _inst.Kwaliteit[Ext] = _kwaliteit.Geheel;
         _inst.LaatsteWebFormaat = Ext;

@@ -392,6 +392,21 @@ static class Proeven
         Waar(gestart == n, "na het sluiten begint geen meting meer");
     }
 
+    static void TestOpslaanVoorWebGeeftDeBytesVanDeKeuze()
+    {
+        using var b = Document.NieuwBeeld(40, 30, SKColors.Red);
+        using var dlg = new WebDialoog(b, 0, new Instellingen { LaatsteWebFormaat = ".jpg" });
+        dlg.Show();
+        void Wacht() { for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < 5000 && dlg.Resultaat == null;) Application.DoEvents(); }
+        Wacht();
+        Alle(dlg).OfType<Keuzelijst>().Single().Index = 3; // PNG, before the new bytes are made
+        Ok(dlg).KlikVanuitCode();
+        Waar(dlg.DialogResult != DialogResult.OK, "de oude JPEG-bytes gaan niet als .png mee");
+        Wacht();
+        Ok(dlg).KlikVanuitCode();
+        Waar(dlg.DialogResult == DialogResult.OK && dlg.Ext == ".png" && dlg.Resultaat!.Take(4).SequenceEqual(new byte[] { 0x89, 0x50, 0x4E, 0x47 }), "PNG-bytes bij .png");
+    }
+
     static void TestLaagHernoemenMetEnterEnEscape()
     {
         using var f = new Form { ClientSize = new Size(300, 400) };
