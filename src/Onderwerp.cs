@@ -1,9 +1,9 @@
 /*
  * Builds an opacity mask for an image's main subject with a local ONNX model. A single inference
- * session is loaded on first use, kept in a static field under a lock, and reused until Sluit
- * disposes it; the next call after that loads it again. Masker puts the image on white, scales it
- * to the model's fixed square size and normalises it into a planar tensor. It then turns the
- * model's square output into 0–255 opacity and scales that back to the image size.
+ * session is loaded on first use, kept in a static field under a lock, run under that lock, and
+ * reused until Sluit disposes it; the next call after that loads it again. Masker puts the image
+ * on white, scales it to the model's fixed square size and normalises it into a planar tensor. It
+ * then turns the model's square output into 0–255 opacity and scales that back to the image size.
  */
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
@@ -53,7 +53,6 @@ public static class Onderwerp
     /// </summary>
     public static unsafe SKBitmap Masker(SKBitmap beeld)
     {
-        var sessie = Sessie();
         // Op een doorzichtige achtergrond ziet het model niet veel, dus eerst op wit, zonder de afbeelding
         // te verkleinen.
         using var wit = new SKBitmap(beeld.Width, beeld.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
@@ -77,8 +76,15 @@ public static class Onderwerp
         }
 
         // De laatste uitvoer op volle maat is ruw; de sigmoïde maakt er een dekking tussen 0 en 1 van.
-        var invoer = sessie.InputMetadata.Keys.First();
-        using var uitvoer = sessie.Run([NamedOnnxValue.CreateFromTensor(invoer, tensor)]);
+        // The session is fetched and run under the lock, so Sluit waits until the run is done.
+        IDisposableReadOnlyCollection<DisposableNamedOnnxValue> resultaten;
+        lock (Slot)
+        {
+            var sessie = Sessie();
+            var invoer = sessie.InputMetadata.Keys.First();
+            resultaten = sessie.Run([NamedOnnxValue.CreateFromTensor(invoer, tensor)]);
+        }
+        using var uitvoer = resultaten;
         // Takes the last output whose shape is [_, _, Maat, Maat].
         var stof = uitvoer.Select(u => u.AsTensor<float>())
             .Last(x => x.Dimensions.Length == 4 && x.Dimensions[2] == Maat && x.Dimensions[3] == Maat);
