@@ -637,11 +637,13 @@ public static partial class Bestanden
                 return null;
             }
         }
-        // Decoding uses the same premultiplied BGRA layout as OpenSkia.
+        // Decoding uses the same premultiplied BGRA layout and the same check of the result as
+        // OpenSkia.
         var info = new SKImageInfo(cod.Info.Width, cod.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
         var bmp = new SKBitmap(info);
-        cod.GetPixels(info, bmp.GetPixels());
-        return bmp;
+        if (cod.GetPixels(info, bmp.GetPixels()) is SKCodecResult.Success or SKCodecResult.IncompleteInput) return bmp;
+        bmp.Dispose();
+        return null;
     }
 
     /// <summary>

@@ -393,9 +393,13 @@ public sealed class Document : IDisposable
     public SkiaSharp.SKBitmap Combineer(SkiaSharp.SKBitmap nieuw, Combinatie hoe)
     {
         // Without an existing selection, every mode except Eraf returns the new mask itself, and
-        // subtracting from nothing yields an empty mask.
+        // subtracting from nothing consumes it and yields an empty mask.
         if (hoe == Combinatie.Nieuw || Selectie is null)
-            return hoe == Combinatie.Eraf ? NieuwMasker(Breedte, Hoogte) : nieuw;
+        {
+            if (hoe != Combinatie.Eraf) return nieuw;
+            nieuw.Dispose();
+            return NieuwMasker(Breedte, Hoogte);
+        }
         // Works on a copy, so the current Selectie bitmap is not drawn into.
         var resultaat = Selectie.Copy();
         using var c = new SkiaSharp.SKCanvas(resultaat);

@@ -167,10 +167,11 @@ public sealed class Gereedschapsbalk : Getekend
             var s = _standaard;
             // A white square behind and a black one in front, offset by 3 scaled pixels, picture
             // the default colours.
+            using var rand = new Pen(Stijl.Sub);
             g.FillRectangle(Brushes.White, s.X + 4 * k, s.Y + 4 * k, 7 * k, 7 * k);
-            g.DrawRectangle(new Pen(Stijl.Sub), s.X + 4 * k, s.Y + 4 * k, 7 * k, 7 * k);
+            g.DrawRectangle(rand, s.X + 4 * k, s.Y + 4 * k, 7 * k, 7 * k);
             g.FillRectangle(Brushes.Black, s.X + 1 * k, s.Y + 1 * k, 7 * k, 7 * k);
-            g.DrawRectangle(new Pen(Stijl.Sub), s.X + 1 * k, s.Y + 1 * k, 7 * k, 7 * k);
+            g.DrawRectangle(rand, s.X + 1 * k, s.Y + 1 * k, 7 * k, 7 * k);
         }
     }
 

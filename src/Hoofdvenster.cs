@@ -666,7 +666,10 @@ public sealed class Hoofdvenster : Form, IMessageFilter
             // Only the first copied file is used, and only when Bestanden can open it. A layered
             // file is flattened into one image.
             if (data.GetDataPresent(DataFormats.FileDrop) && data.GetData(DataFormats.FileDrop) is string[] bestanden && bestanden.Length > 0 && Bestanden.KanOpenen(bestanden[0]))
-                return Bestanden.Open(bestanden[0]).Plat();
+            {
+                using var doc = Bestanden.Open(bestanden[0]);
+                return doc.Plat();
+            }
             if (System.Windows.Forms.Clipboard.ContainsImage() && System.Windows.Forms.Clipboard.GetImage() is Bitmap b32)
                 using (b32) using (var m = new MemoryStream())
                 {

@@ -173,6 +173,7 @@ public sealed class KleurDialoog : Dialoog
         /// </summary>
         private double _h = -1;
         public Vlak(KleurDialoog d) { _d = d; Cursor = SWF.Cursors.Cross; }
+        protected override void Dispose(bool disposing) { if (disposing) _beeld?.Dispose(); base.Dispose(disposing); }
 
         protected override void OnPaint(SWF.PaintEventArgs e)
         {

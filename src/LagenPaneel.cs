@@ -489,7 +489,7 @@ public sealed class LagenPaneel : Panel
                 klaar = true;
                 // Blank or unchanged names are discarded without an undo step; names are stored
                 // trimmed.
-                if (bewaar && doos.Text.Trim() != "" && doos.Text != l.Naam && Doc is not null)
+                if (bewaar && doos.Text.Trim() != "" && doos.Text.Trim() != l.Naam && Doc is not null)
                 {
                     Doc.Stap("Laag hernoemen");
                     l.Naam = doos.Text.Trim();

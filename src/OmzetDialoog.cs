@@ -38,6 +38,8 @@ public sealed class OmzetDialoog : Dialoog
     /// added.
     /// </summary>
     private bool _klaar, _bezig;
+    /// <summary>The earlier run's handler on the cancel button, which a new run replaces.</summary>
+    private EventHandler? _mapOpenen;
 
     public OmzetDialoog(Instellingen inst, IEnumerable<string>? bestanden = null)
         : base("Bestanden omzetten")
@@ -270,8 +272,8 @@ public sealed class OmzetDialoog : Dialoog
             // After a run, the cancel button opens the target folder in Explorer, with the path in
             // quotes so spaces survive.
             Annuleer.Text = "Map openen";
-            Annuleer.Click -= OpenMap;
-            Annuleer.Click += OpenMap;
+            Annuleer.Click -= _mapOpenen;
+            Annuleer.Click += _mapOpenen = OpenMap;
             void OpenMap(object? o, EventArgs e) =>
                 System.Diagnostics.Process.Start("explorer.exe", "\"" + doel + "\"");
         }

@@ -134,6 +134,7 @@ internal static class Updater
             var sha = Convert.ToBase64String(await SHA512.HashDataAsync(bestand, stop));
             if (sha != u.Sha512)
             {
+                bestand.Dispose(); // Windows deletes no file that is still open
                 File.Delete(doel);
                 throw new InvalidDataException("De gedownloade installer klopt niet (sha512). Probeer het later opnieuw.");
             }
