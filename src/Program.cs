@@ -94,11 +94,11 @@ static class Program
             fo.Show();
             // Static local factory given as the first row's Onder; each call builds two fresh
             // rows.
-            static aa<Regel> onder() => new(new Regel { Tekst = "a.png" }, new Regel { Tekst = "b.png" });
-            var m = new Menupaneel(new aa<Regel>(
+            static List<Regel> onder() => [new Regel { Tekst = "a.png" }, new Regel { Tekst = "b.png" }];
+            var m = new Menupaneel([
                 new Regel { Tekst = "Recent geopend", Onder = onder },
                 new Regel { Tekst = "Opslaan" },
-                new Regel { Tekst = "Sluiten" }), null, 0, 280);
+                new Regel { Tekst = "Sluiten" }], null, 0, 280);
             m.Toon(new Drawing.Point(-3000, 100), fo);
             // Each pump processes messages 15 times with 30 ms sleeps, about 450 ms, so the menu
             // can react between steps.
@@ -199,7 +199,7 @@ static class Program
             if (args.Contains("--transformeer"))
                 v.ProefTransformatie();
             if (Waarde("--plaats") is string pad)
-                v.Plaats(new ab<string>(pad));
+                v.Plaats([pad]);
             // Stopped on its first tick, so the capture runs once, 600 ms after Shown.
             var t = new Forms.Timer { Interval = 600 };
             t.Tick += (_, _) =>
@@ -222,7 +222,7 @@ static class Program
                         "lettertypen" => ProefLettertypen(v, Waarde("--zoek")),
                         "tekststijl" => ProefTekststijl(v, Waarde("--letter") ?? "Segoe Script", Waarde("--kleur") ?? "C03030"),
                         "aanvulling" => new AanvullingDialoog(Aanvullingen.Onderwerp, true),
-                        "omzet" => new OmzetDialoog(new Instellingen(), Waarde("--bestand") is string zp ? new ab<string>(zp) : null),
+                        "omzet" => new OmzetDialoog(new Instellingen(), Waarde("--bestand") is string zp ? [zp] : null),
                         "vraag" => new Melding_Proef(),
                         "installeren" => new InstallatieDialoog(),
                         "verwijderen" => new VerwijderDialoog(),
