@@ -1503,16 +1503,16 @@ public sealed class Hoofdvenster : Form, IMessageFilter
                 ? [R("(nog niets)", () => { }, uit: true)]
                 : _inst.Recent.Select(p => R(Path.GetFileName(p), () => Open(p)))),
             Regel.Lijn,
-            R("Opslaan", () => { if (Doc != null) Opslaan(Doc); }, "Ctrl+S", "\uE74E", hc()),
-            R("Opslaan als...", () => { if (Doc != null) OpslaanAls(Doc, false); }, "Ctrl+Shift+S", "", hc()),
-            R("Exporteren als...", () => { if (Doc != null) OpslaanAls(Doc, true); }, "Ctrl+Alt+S", "", hc()),
-            R("Opslaan voor web...", OpslaanVoorWeb, "Ctrl+Alt+Shift+S", "\uE774", hc()),
+            R("Opslaan", () => { if (Doc != null) Opslaan(Doc); }, "Ctrl+S", "\uE74E", GeenDocument()),
+            R("Opslaan als...", () => { if (Doc != null) OpslaanAls(Doc, false); }, "Ctrl+Shift+S", "", GeenDocument()),
+            R("Exporteren als...", () => { if (Doc != null) OpslaanAls(Doc, true); }, "Ctrl+Alt+S", "", GeenDocument()),
+            R("Opslaan voor web...", OpslaanVoorWeb, "Ctrl+Alt+Shift+S", "\uE774", GeenDocument()),
             Regel.Lijn,
             R("Bestanden omzetten...", () => Omzetten(), "", "\uE8AB"),
             Regel.Lijn,
-            R("Plaatsen als laag...", PlaatsBestand, "Ctrl+Shift+P", "\uE8B9", hc()),
+            R("Plaatsen als laag...", PlaatsBestand, "Ctrl+Shift+P", "\uE8B9", GeenDocument()),
             Regel.Lijn,
-            R("Sluiten", () => { if (Doc != null) Sluit(Doc); }, "Ctrl+W", "", hc()),
+            R("Sluiten", () => { if (Doc != null) Sluit(Doc); }, "Ctrl+W", "", GeenDocument()),
             R("Afsluiten", Close, "Alt+F4"),
         ]);
 
@@ -1520,17 +1520,17 @@ public sealed class Hoofdvenster : Form, IMessageFilter
             R(Doc?.TerugNaam is { } t ? "Ongedaan maken: " + t : "Ongedaan maken", () => Doc?.Terug(), "Ctrl+Z", "\uE7A7", Doc?.KanTerug != true),
             R(Doc?.VooruitNaam is { } v ? "Opnieuw: " + v : "Opnieuw", () => Doc?.Vooruit(), "Ctrl+Y", "\uE7A6", Doc?.KanVooruit != true),
             Regel.Lijn,
-            R("Knippen", Knip, "Ctrl+X", "\uE8C6", hc()),
-            R("Kopiëren", () => Kopieer(false), "Ctrl+C", "\uE8C8", hc()),
-            R("Samengevoegd kopiëren", () => Kopieer(true), "Ctrl+Shift+C", uit: hc()),
+            R("Knippen", Knip, "Ctrl+X", "\uE8C6", GeenDocument()),
+            R("Kopiëren", () => Kopieer(false), "Ctrl+C", "\uE8C8", GeenDocument()),
+            R("Samengevoegd kopiëren", () => Kopieer(true), "Ctrl+Shift+C", uit: GeenDocument()),
             R("Plakken", () => Plak(false), "Ctrl+V", "\uE77F"),
             R("Plakken als nieuw beeld", () => Plak(true), "Ctrl+Alt+V"),
             Regel.Lijn,
-            R("Vullen met voorgrondkleur", () => Vul(_wb.Voorgrond), "Alt+Backspace", uit: hc()),
-            R("Vullen met achtergrondkleur", () => Vul(_wb.Achtergrond), "Ctrl+Backspace", uit: hc()),
-            R("Wissen", Wis, "Delete", "\uE74D", hc()),
+            R("Vullen met voorgrondkleur", () => Vul(_wb.Voorgrond), "Alt+Backspace", uit: GeenDocument()),
+            R("Vullen met achtergrondkleur", () => Vul(_wb.Achtergrond), "Ctrl+Backspace", uit: GeenDocument()),
+            R("Wissen", Wis, "Delete", "\uE74D", GeenDocument()),
             Regel.Lijn,
-            R("Vrij transformeren", () => _doek.BeginTransformatie(), "Ctrl+T", "\uE7AD", hc()),
+            R("Vrij transformeren", () => _doek.BeginTransformatie(), "Ctrl+T", "\uE7AD", GeenDocument()),
         ]);
 
         _menu.Voeg("Afbeelding", () =>
@@ -1547,14 +1547,14 @@ public sealed class Hoofdvenster : Form, IMessageFilter
                 R("Omkeren", () => Pas("Omkeren", Filters.Omkeren), "Ctrl+I"),
             ], "\uE790"),
             Regel.Lijn,
-            R("Afbeeldingsgrootte...", Afbeeldingsgrootte, "Ctrl+Alt+I", uit: hc()),
-            R("Canvasgrootte...", Canvasgrootte, "Ctrl+Alt+C", uit: hc()),
+            R("Afbeeldingsgrootte...", Afbeeldingsgrootte, "Ctrl+Alt+I", uit: GeenDocument()),
+            R("Canvasgrootte...", Canvasgrootte, "Ctrl+Alt+C", uit: GeenDocument()),
             Regel.Lijn,
-            R("90° rechtsom draaien", DraaiRechts, "", "\uE7AD", hc()),
-            R("90° linksom draaien", DraaiLinks, "", uit: hc()),
-            R("180° draaien", () => HeleBeeld("180° draaien", Doc!.Breedte, Doc.Hoogte, (b, h) => new SKMatrix(-1, 0, b, 0, -1, h, 0, 0, 1)), uit: hc()),
-            R("Horizontaal spiegelen", () => HeleBeeld("Horizontaal spiegelen", Doc!.Breedte, Doc.Hoogte, (b, _) => new SKMatrix(-1, 0, b, 0, 1, 0, 0, 0, 1)), uit: hc()),
-            R("Verticaal spiegelen", () => HeleBeeld("Verticaal spiegelen", Doc!.Breedte, Doc.Hoogte, (_, h) => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1)), uit: hc()),
+            R("90° rechtsom draaien", DraaiRechts, "", "\uE7AD", GeenDocument()),
+            R("90° linksom draaien", DraaiLinks, "", uit: GeenDocument()),
+            R("180° draaien", () => HeleBeeld("180° draaien", Doc!.Breedte, Doc.Hoogte, (b, h) => new SKMatrix(-1, 0, b, 0, -1, h, 0, 0, 1)), uit: GeenDocument()),
+            R("Horizontaal spiegelen", () => HeleBeeld("Horizontaal spiegelen", Doc!.Breedte, Doc.Hoogte, (b, _) => new SKMatrix(-1, 0, b, 0, 1, 0, 0, 0, 1)), uit: GeenDocument()),
+            R("Verticaal spiegelen", () => HeleBeeld("Verticaal spiegelen", Doc!.Breedte, Doc.Hoogte, (_, h) => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1)), uit: GeenDocument()),
             Regel.Lijn,
             R("Bijsnijden tot selectie", () =>
             {
@@ -1567,32 +1567,32 @@ public sealed class Hoofdvenster : Form, IMessageFilter
                     WerkStatus();
                 }
                 else Meld("Maak eerst een selectie");
-            }, "", "\uE7A8", hc()),
-            R("Doorzichtige rand wegsnijden", BijsnijdenTotInhoud, "", uit: hc()),
+            }, "", "\uE7A8", GeenDocument()),
+            R("Doorzichtige rand wegsnijden", BijsnijdenTotInhoud, "", uit: GeenDocument()),
         ]);
 
         _menu.Voeg("Laag", () =>
         [
-            R("Nieuwe laag", () => LaagOpdracht("nieuw"), "Ctrl+Shift+N", "\uE710", hc()),
-            R("Afbeelding plaatsen als laag...", PlaatsBestand, "Ctrl+Shift+P", uit: hc()),
-            R(Doc?.HeeftSelectie == true ? "Laag via kopiëren" : "Laag dupliceren", () => LaagOpdracht("dupliceer"), "Ctrl+J", "\uE8C8", hc()),
-            R("Laag verwijderen", () => LaagOpdracht("verwijder"), "", "\uE74D", hc()),
-            R("Achtergrond verwijderen (AI)", AchtergrondVerwijderen, uit: hc()),
+            R("Nieuwe laag", () => LaagOpdracht("nieuw"), "Ctrl+Shift+N", "\uE710", GeenDocument()),
+            R("Afbeelding plaatsen als laag...", PlaatsBestand, "Ctrl+Shift+P", uit: GeenDocument()),
+            R(Doc?.HeeftSelectie == true ? "Laag via kopiëren" : "Laag dupliceren", () => LaagOpdracht("dupliceer"), "Ctrl+J", "\uE8C8", GeenDocument()),
+            R("Laag verwijderen", () => LaagOpdracht("verwijder"), "", "\uE74D", GeenDocument()),
+            R("Achtergrond verwijderen (AI)", AchtergrondVerwijderen, uit: GeenDocument()),
             Regel.Lijn,
-            R("Omhoog", () => LaagOpdracht("omhoog"), "Ctrl+]", "\uE74A", hc()),
-            R("Omlaag", () => LaagOpdracht("omlaag"), "Ctrl+[", "\uE74B", hc()),
+            R("Omhoog", () => LaagOpdracht("omhoog"), "Ctrl+]", "\uE74A", GeenDocument()),
+            R("Omlaag", () => LaagOpdracht("omlaag"), "Ctrl+[", "\uE74B", GeenDocument()),
             Regel.Lijn,
-            R("Samenvoegen met laag eronder", () => LaagOpdracht("samenvoegen"), "Ctrl+E", uit: hc()),
-            R("Zichtbare lagen samenvoegen", () => LaagOpdracht("zichtbaar"), "Ctrl+Shift+E", uit: hc()),
-            R("Afvlakken", () => LaagOpdracht("afvlakken"), uit: hc()),
+            R("Samenvoegen met laag eronder", () => LaagOpdracht("samenvoegen"), "Ctrl+E", uit: GeenDocument()),
+            R("Zichtbare lagen samenvoegen", () => LaagOpdracht("zichtbaar"), "Ctrl+Shift+E", uit: GeenDocument()),
+            R("Afvlakken", () => LaagOpdracht("afvlakken"), uit: GeenDocument()),
             Regel.Lijn,
-            R("Laagstijl (schaduw, lijn, gloed)...", () => LaagOpdracht("stijl"), uit: hc()),
+            R("Laagstijl (schaduw, lijn, gloed)...", () => LaagOpdracht("stijl"), uit: GeenDocument()),
             R("Tekst bewerken...", () => LaagOpdracht("tekst"), uit: Doc?.ActieveLaag.Tekst == null),
             R("Tekst omzetten in pixels", () => LaagOpdracht("pixels"), uit: Doc?.ActieveLaag.Tekst == null),
             Regel.Lijn,
-            R("Laag horizontaal spiegelen", () => LaagVorm("Laag spiegelen", (b, _) => new SKMatrix(-1, 0, b, 0, 1, 0, 0, 0, 1)), uit: hc()),
-            R("Laag verticaal spiegelen", () => LaagVorm("Laag spiegelen", (_, h) => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1)), uit: hc()),
-            R("Laag 180° draaien", () => LaagVorm("Laag draaien", (b, h) => new SKMatrix(-1, 0, b, 0, -1, h, 0, 0, 1)), uit: hc()),
+            R("Laag horizontaal spiegelen", () => LaagVorm("Laag spiegelen", (b, _) => new SKMatrix(-1, 0, b, 0, 1, 0, 0, 0, 1)), uit: GeenDocument()),
+            R("Laag verticaal spiegelen", () => LaagVorm("Laag spiegelen", (_, h) => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1)), uit: GeenDocument()),
+            R("Laag 180° draaien", () => LaagVorm("Laag draaien", (b, h) => new SKMatrix(-1, 0, b, 0, -1, h, 0, 0, 1)), uit: GeenDocument()),
         ]);
 
         _menu.Voeg("Selectie", () =>
@@ -1607,12 +1607,12 @@ public sealed class Hoofdvenster : Form, IMessageFilter
                     masker.Erase(SKColors.White);
                     Selecteer("Alles selecteren", masker);
                 }
-            }, "Ctrl+A", "\uE8B3", hc()),
+            }, "Ctrl+A", "\uE8B3", GeenDocument()),
             R("Deselecteren", () => Selecteer("Deselecteren", null), "Ctrl+D", uit: Doc?.HeeftSelectie != true),
-            R("Omkeren", () => { if (Doc is { } d) Selecteer("Selectie omkeren", d.OmgekeerdeSelectie()); }, "Ctrl+Shift+I", uit: hc()),
+            R("Omkeren", () => { if (Doc is { } d) Selecteer("Selectie omkeren", d.OmgekeerdeSelectie()); }, "Ctrl+Shift+I", uit: GeenDocument()),
             Regel.Lijn,
-            R("Laag als selectie", LaagAlsSelectie, uit: hc()),
-            R("Onderwerp selecteren (AI)", OnderwerpSelecteren, uit: hc()),
+            R("Laag als selectie", LaagAlsSelectie, uit: GeenDocument()),
+            R("Onderwerp selecteren (AI)", OnderwerpSelecteren, uit: GeenDocument()),
             Regel.Lijn,
             R("Vergroten...", () => SelectieMaat(true), uit: Doc?.HeeftSelectie != true),
             R("Verkleinen...", () => SelectieMaat(false), uit: Doc?.HeeftSelectie != true),
@@ -1632,18 +1632,18 @@ public sealed class Hoofdvenster : Form, IMessageFilter
                 R("Onscherp masker...", () => PasMetDialoog("Onscherp masker", [("Hoeveelheid", 1, 500, 100, 0, "%"), ("Straal", 0.1, 100, 1.5, 1, "px"), ("Drempel", 0, 255, 0, 0, "")], [], (b, w, _) => Filters.Verscherpen(b, w[0], w[1], (int)w[2]))),
             ]),
             Regel.Lijn,
-            R("Ruis toevoegen...", () => PasMetDialoog("Ruis toevoegen", [("Hoeveelheid", 0, 100, 10, 0, "%")], [("Kleurruis", false)], (b, w, v) => Filters.Ruis(b, w[0], v[0])), uit: hc()),
-            R("Pixelvorming...", () => PasMetDialoog("Pixelvorming", [("Blokgrootte", 2, 200, 12, 0, "px")], [], (b, w, _) => Filters.Pixelvorming(b, (int)w[0])), uit: hc()),
-            R("Reliëf", () => Pas("Reliëf", Filters.Relief), uit: hc()),
-            R("Randen zoeken", () => Pas("Randen zoeken", Filters.Randen), uit: hc()),
+            R("Ruis toevoegen...", () => PasMetDialoog("Ruis toevoegen", [("Hoeveelheid", 0, 100, 10, 0, "%")], [("Kleurruis", false)], (b, w, v) => Filters.Ruis(b, w[0], v[0])), uit: GeenDocument()),
+            R("Pixelvorming...", () => PasMetDialoog("Pixelvorming", [("Blokgrootte", 2, 200, 12, 0, "px")], [], (b, w, _) => Filters.Pixelvorming(b, (int)w[0])), uit: GeenDocument()),
+            R("Reliëf", () => Pas("Reliëf", Filters.Relief), uit: GeenDocument()),
+            R("Randen zoeken", () => Pas("Randen zoeken", Filters.Randen), uit: GeenDocument()),
         ]);
 
         _menu.Voeg("Beeld", () =>
         [
-            R("Inzoomen", () => _doek.ZoomStap(1), "Ctrl++", "\uE8A3", hc()),
-            R("Uitzoomen", () => _doek.ZoomStap(-1), "Ctrl+-", "\uE71F", hc()),
-            R("Passend in venster", _doek.Passend, "Ctrl+0", uit: hc()),
-            R("Werkelijke pixels", _doek.Werkelijk, "Ctrl+1", uit: hc()),
+            R("Inzoomen", () => _doek.ZoomStap(1), "Ctrl++", "\uE8A3", GeenDocument()),
+            R("Uitzoomen", () => _doek.ZoomStap(-1), "Ctrl+-", "\uE71F", GeenDocument()),
+            R("Passend in venster", _doek.Passend, "Ctrl+0", uit: GeenDocument()),
+            R("Werkelijke pixels", _doek.Werkelijk, "Ctrl+1", uit: GeenDocument()),
         ]);
 
         _menu.Voeg("Help", () =>
@@ -2090,5 +2090,5 @@ public sealed class Hoofdvenster : Form, IMessageFilter
     /// <summary>
     /// True when no document is open. Menu rows pass it as their disabled flag.
     /// </summary>
-    private bool hc() => Doc == null;
+    private bool GeenDocument() => Doc == null;
 }

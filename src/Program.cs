@@ -223,7 +223,7 @@ static class Program
                         "tekststijl" => ProefTekststijl(v, Waarde("--letter") ?? "Segoe Script", Waarde("--kleur") ?? "C03030"),
                         "aanvulling" => new AanvullingDialoog(Aanvullingen.Onderwerp, true),
                         "omzet" => new OmzetDialoog(new Instellingen(), Waarde("--bestand") is string zp ? [zp] : null),
-                        "vraag" => new Melding_Proef(),
+                        "vraag" => new ProefMelding(),
                         "installeren" => new InstallatieDialoog(),
                         "verwijderen" => new VerwijderDialoog(),
                         _ => v,
@@ -322,7 +322,7 @@ static class Program
     /// <summary>
     /// Empty form returned for the "vraag" dialog name.
     /// </summary>
-    private sealed class Melding_Proef : Forms.Form
+    private sealed class ProefMelding : Forms.Form
     {
     }
 }

@@ -38,7 +38,7 @@ public sealed class TekstDialoog : Dialoog
     private (string, bool, bool, int) _getoond;
 
     public string Inhoud => _tekst.Text;
-    public string Font_ => _font.Naam;
+    public string Lettertype => _font.Naam;
     public float Maat => (float)_maat.Waarde;
     public bool Vet => _vet.Aan;
     public bool Cursief => _cursief.Aan;
@@ -55,7 +55,7 @@ public sealed class TekstDialoog : Dialoog
 
     /// <summary>De tekst zoals het venster zelf bedoelt; de positie zit nog bij de aanroeper.</summary>
     public TekstInfo Info(float x, float y) =>
-        new(Inhoud, Font_, Maat, Vet, Cursief, Uitlijning, (uint)Kleur.WithAlpha(255), x, y);
+        new(Inhoud, Lettertype, Maat, Vet, Cursief, Uitlijning, (uint)Kleur.WithAlpha(255), x, y);
 
     /// <summary>Zet een bestaande tekst in het venster, zodat hij opnieuw aangepast kan worden.</summary>
     public void Vul(TekstInfo t)
@@ -175,7 +175,7 @@ public sealed class TekstDialoog : Dialoog
     /// px becomes D(32), and 8 px becomes D(14).
     /// </summary>
     private (string, bool, bool, int) Gevraagd() =>
-        (Font_, Vet, Cursief, D((int)Math.Clamp(Maat, 14, 32)));
+        (Lettertype, Vet, Cursief, D((int)Math.Clamp(Maat, 14, 32)));
 
     /// <summary>Zet het gekozen lettertype en de stijl op het grote tekstvak, met een maat tussen 14 en 32.</summary>
     private void ZetLetter()
@@ -185,7 +185,7 @@ public sealed class TekstDialoog : Dialoog
         IntPtr oud = _letter;
         // A negative height asks GDI for that character height rather than the cell height. Weight
         // 700 is bold and 400 is regular.
-        _letter = CreateFont(-_getoond.Item4, 0, 0, 0, Vet ? 700 : 400, Cursief ? 1 : 0, 0, 0, 1, 0, 0, 5, 0, Lettertypen.WindowsNaam(Font_));
+        _letter = CreateFont(-_getoond.Item4, 0, 0, 0, Vet ? 700 : 400, Cursief ? 1 : 0, 0, 0, 1, 0, 0, 5, 0, Lettertypen.WindowsNaam(Lettertype));
         // WM_SETFONT with lParam 1 makes the box redraw with the new font.
         SendMessage(_tekst.Handle, 0x30 /* WM_SETFONT */, _letter, (IntPtr)1);
         // The old font is deleted only after the box holds the new one, so the control is never
@@ -266,7 +266,7 @@ public sealed class TekstDialoog : Dialoog
         if (Inhoud.Trim() == "") { Fout(_tekst, "Typ eerst de tekst."); return false; }
         // Defaults are updated only after validation, so a rejected or cancelled dialog leaves
         // them unchanged.
-        LaatsteFont = Font_;
+        LaatsteFont = Lettertype;
         LaatsteMaat = _maat.Waarde;
         return true;
     }
