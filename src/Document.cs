@@ -529,10 +529,10 @@ public sealed class Document : IDisposable
             // DstOut removes the selected part from the copy of the old pixels.
             using (var uit = new SkiaSharp.SKPaint { BlendMode = SkiaSharp.SKBlendMode.DstOut })
                 c.DrawBitmap(Selectie, 0, 0, uit);
-            using var ln = new SkiaSharp.SKPaint { BlendMode = SkiaSharp.SKBlendMode.Plus };
+            using var plus = new SkiaSharp.SKPaint { BlendMode = SkiaSharp.SKBlendMode.Plus };
             // Plus adds both parts; with coverage a the result is new × a + old × (1 − a), so soft
             // selection edges blend.
-            c.DrawBitmap(nieuw, 0, 0, ln);
+            c.DrawBitmap(nieuw, 0, 0, plus);
         }
         // nieuw is consumed here, and the returned bitmap is a new one.
         nieuw.Dispose();
@@ -572,7 +572,7 @@ public sealed class Document : IDisposable
                 l.Vervang(omzetten(l.Beeld));
                 continue;
             }
-            bool binnen = l.Buiten is not null;
+            bool heeftBuiten = l.Buiten is not null;
             var geheel = l.Geheel(out var oorsprong);
             // The content's full rectangle, placed at oorsprong, is mapped through m to find where
             // it lands.
@@ -581,11 +581,11 @@ public sealed class Document : IDisposable
             // Rounded outward to whole pixels with a 0.001 tolerance, so float noise adds no extra
             // row or column. Example: Left 9.9996 gives floor(10.0006) = 10, and Right 20.0004
             // gives ceil(19.9994) = 20.
-            int l2 = (int)Math.Floor(bestemming.Left + 0.001f);
-            int bo2 = (int)Math.Floor(bestemming.Top + 0.001f);
-            int r2 = (int)Math.Ceiling(bestemming.Right - 0.001f);
-            int on2 = (int)Math.Ceiling(bestemming.Bottom - 0.001f);
-            var afmeting = new SkiaSharp.SKRectI(l2, bo2, r2, on2);
+            int links = (int)Math.Floor(bestemming.Left + 0.001f);
+            int boven = (int)Math.Floor(bestemming.Top + 0.001f);
+            int rechts = (int)Math.Ceiling(bestemming.Right - 0.001f);
+            int onder = (int)Math.Ceiling(bestemming.Bottom - 0.001f);
+            var afmeting = new SkiaSharp.SKRectI(links, boven, rechts, onder);
             // Less than one pixel wide or tall after rounding.
             if (afmeting.Width < 1 || afmeting.Height < 1)
             {
@@ -593,7 +593,7 @@ public sealed class Document : IDisposable
                 l.Vervang(NieuwBeeld(b, h));
                 l.Buiten = null;
                 // geheel is released only for layers that had an outside part.
-                if (binnen) geheel.Dispose();
+                if (heeftBuiten) geheel.Dispose();
                 continue;
             }
             using (var nieuwGeheel = NieuwBeeld(afmeting.Width, afmeting.Height))
@@ -601,9 +601,9 @@ public sealed class Document : IDisposable
                 using (var c = new SkiaSharp.SKCanvas(nieuwGeheel))
                 {
                     using var bron = SkiaSharp.SKImage.FromBitmap(geheel);
-                    // Applies m first, then shifts by (−l2, −bo2) so the destination's top-left
+                    // Applies m first, then shifts by (−links, −boven) so the destination's top-left
                     // lands on pixel 0,0 of nieuwGeheel.
-                    var overgang = SkiaSharp.SKMatrix.CreateTranslation(-l2, -bo2).PreConcat(m);
+                    var overgang = SkiaSharp.SKMatrix.CreateTranslation(-links, -boven).PreConcat(m);
                     c.SetMatrix(ref overgang);
                     // Drawn at oorsprong so the mapped position matches bestemming; scherp selects
                     // nearest-neighbour sampling, and otherwise Mitchell cubic resampling is used.
@@ -613,9 +613,9 @@ public sealed class Document : IDisposable
                 }
                 // Hands over the new content with its document offset, the new document size and
                 // the shifted text.
-                l.ZetGeheel(nieuwGeheel, l2, bo2, b, h, tekst);
+                l.ZetGeheel(nieuwGeheel, links, boven, b, h, tekst);
             }
-            if (binnen) geheel.Dispose();
+            if (heeftBuiten) geheel.Dispose();
         }
         // The size changes only after all layers are done, so the next Samengesteld reallocates
         // its cache.

@@ -120,10 +120,10 @@ static class Program
         {
             // Every tool with fijn false, plus Zoom with fijn true, minus Tekst; Item1 is the tool
             // value.
-            var gg = Enum.GetValues<Gereedschap>().Select(g => (g, fijn: false)).Append((Gereedschap.Zoomen, fijn: true)).Where(x => x.Item1 != Gereedschap.Tekst).ToList();
+            var wijzers = Enum.GetValues<Gereedschap>().Select(g => (g, fijn: false)).Append((Gereedschap.Zoomen, fijn: true)).Where(x => x.Item1 != Gereedschap.Tekst).ToList();
             // Each cursor gets a 100-pixel-wide column; rows 0 to 299 are white, black and gray
             // bands and rows 300 to 499 are steel blue.
-            using (var strip = new Drawing.Bitmap(gg.Count * 100, 500))
+            using (var strip = new Drawing.Bitmap(wijzers.Count * 100, 500))
             using (var g = Drawing.Graphics.FromImage(strip))
             {
                 // Nearest-neighbour sampling with half-pixel offset copies pixel blocks without
@@ -135,16 +135,16 @@ static class Program
                     using (var b = new Drawing.SolidBrush(gronden[i]))
                         g.FillRectangle(b, 0, i * 100, strip.Width, 100);
                 g.FillRectangle(Drawing.Brushes.SteelBlue, 0, 300, strip.Width, 200);
-                for (int i = 0; i < gg.Count; i++)
+                for (int i = 0; i < wijzers.Count; i++)
                 {
-                    using var pij = Muiswijzers.Teken(gg[i].Item1, 96, gg[i].fijn, out Drawing.Point hot);
+                    using var beeld = Muiswijzers.Teken(wijzers[i].Item1, 96, wijzers[i].fijn, out Drawing.Point hot);
                     for (int k = 0; k < 3; k++)
-                        g.DrawImage(pij, new Drawing.Rectangle(i * 100 + 2, k * 100 + 2, 96, 96));
+                        g.DrawImage(beeld, new Drawing.Rectangle(i * 100 + 2, k * 100 + 2, 96, 96));
                     // The red 3x3 marker sits at the hotspot times three from the tile corner, for
                     // example hot (10,4) in column 0 lands at (32,14).
                     g.FillRectangle(Drawing.Brushes.Red, i * 100 + 2 + hot.X * 3, 2 + hot.Y * 3, 3, 3);
-                    Muiswijzers.ProefTeken(g, Muiswijzers.Voor(gg[i].Item1, 96, gg[i].fijn), i * 100 + 32 + 2, 334);
-                    Muiswijzers.ProefTeken(g, Muiswijzers.Voor(gg[i].Item1, 192, gg[i].fijn), i * 100 + 16 + 2, 418);
+                    Muiswijzers.ProefTeken(g, Muiswijzers.Voor(wijzers[i].Item1, 96, wijzers[i].fijn), i * 100 + 32 + 2, 334);
+                    Muiswijzers.ProefTeken(g, Muiswijzers.Voor(wijzers[i].Item1, 192, wijzers[i].fijn), i * 100 + 16 + 2, 418);
                 }
                 strip.Save(args[1], Imaging.ImageFormat.Png);
             }
