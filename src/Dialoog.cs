@@ -7,7 +7,6 @@
  * the window is then placed relative to its owner. Melding builds on the same base to ask one-,
  * two- or three-button questions and report which button was pressed.
  */
-using Timer = System.Windows.Forms.Timer;
 
 namespace Design;
 

@@ -8,7 +8,6 @@
  * bounding box and a pixel-edge outline, and VervangAlles resamples every layer through one matrix
  * and resizes the document.
  */
-using SkiaSharp;
 
 namespace Design;
 

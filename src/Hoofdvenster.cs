@@ -10,7 +10,6 @@
  */
 using SkiaSharp;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace Design;
 

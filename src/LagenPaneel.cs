@@ -8,7 +8,6 @@
  * directly: they raise Opdracht or call Laagmenu for the host to handle.
  */
 using SkiaSharp;
-using System.Windows.Forms.Layout;
 
 namespace Design;
 

@@ -8,7 +8,6 @@
  */
 using System.Runtime.InteropServices;
 using SkiaSharp;
-using Colors = System.Drawing.Color;
 
 namespace Design;
 

@@ -8,7 +8,6 @@
  * names, so two of them cannot pick the same name.
  */
 using System.Collections.Concurrent;
-using SkiaSharp;
 
 namespace Design;
 

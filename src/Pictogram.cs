@@ -3,7 +3,6 @@
  * nine sizes into a Windows .ico file through Magick.NET. At run time the icon is instead taken
  * from the running executable, falling back to the generic application icon.
  */
-using System.Drawing.Imaging;
 using Microsoft.Win32;
 using SkiaSharp;
 using Drawing = System.Drawing;

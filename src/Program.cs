@@ -7,8 +7,6 @@
  * of the program.
  */
 using System.Runtime.InteropServices;
-using Microsoft.ML.OnnxRuntime;
-using Microsoft.ML.OnnxRuntime.Tensors;
 using Imaging = System.Drawing.Imaging;
 using Forms = System.Windows.Forms;
 using SkiaSharp;

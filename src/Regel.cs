@@ -2,7 +2,6 @@
  * Holds one menu line as data. Item builds an entry with text, icon, action and an optional
  * shortcut, and Lijn builds a separator.
  */
-using Colors = System.Drawing.Color;
 
 namespace Design;
 

@@ -4,7 +4,6 @@
  * Sluiten with the document. The bar itself does not change Documenten or Actief, so the owner has
  * to update them and trigger a repaint.
  */
-using SkiaSharp;
 
 namespace Design;
 

@@ -10,7 +10,6 @@ using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Text.Json;
 using SkiaSharp;
 
 namespace Design;

@@ -6,7 +6,6 @@
  * bitmap, and ZetGeheel splits such a bitmap back. Pixel edits through Bewerkbaar or Vervang drop
  * Tekst because the letters are then part of the pixels.
  */
-using SkiaSharp;
 
 namespace Design;
 
