@@ -554,8 +554,8 @@ public sealed class Hoofdvenster : Form, IMessageFilter
         // The proposed extension is the document's own. An unsaved document with more than one
         // layer gets ".design", so layers are kept. Otherwise ".png".
         var ext = d.Pad != null ? Path.GetExtension(d.Pad).ToLowerInvariant()
-            : d.Lagen.Count > 1 && !exporteren ? ".design" : ".png";
-        if (exporteren && ext == ".design") ext = ".png"; // een exportkopie is plat tenzij die zelf .design wordt
+            : d.Lagen.Count > 1 && !exporteren ? Bestanden.EigenExt : ".png";
+        if (exporteren && ext == Bestanden.EigenExt) ext = ".png"; // een exportkopie is plat tenzij die zelf .design wordt
         // Position of the first format whose extension list contains the proposed extension. It
         // preselects that filter in the dialog.
         var i = Array.FindIndex(Bestanden.Opslaan, f => f.Ext.Contains(ext));
@@ -1835,7 +1835,7 @@ public sealed class Hoofdvenster : Form, IMessageFilter
     {
         if (_tekstvenster != null || e.Data?.GetData(DataFormats.FileDrop) is not string[] bestanden) return;
         var beelden = bestanden.Where(p => File.Exists(p) && Bestanden.KanOpenen(p)).ToArray();
-        if (opDoek && Doc != null && beelden.Length > 0 && !beelden.Any(p => p.EndsWith(".design", StringComparison.OrdinalIgnoreCase)))
+        if (opDoek && Doc != null && beelden.Length > 0 && !beelden.Any(p => p.EndsWith(Bestanden.EigenExt, StringComparison.OrdinalIgnoreCase)))
         {
             Activate();
             // Plaats runs after the drop handler has returned. Activate brings this window

@@ -109,7 +109,7 @@ public sealed class OmzetDialoog : Dialoog
             // files ending in .design are left out.
             if (dlg.ShowDialog(this) == DialogResult.OK)
                 Voeg(Directory.EnumerateFiles(dlg.SelectedPath)
-                    .Where(f => Bestanden.KanOpenen(f) && !f.EndsWith(".design", StringComparison.OrdinalIgnoreCase)));
+                    .Where(f => Bestanden.KanOpenen(f) && !f.EndsWith(Bestanden.EigenExt, StringComparison.OrdinalIgnoreCase)));
         };
         base.DragEnter += (_, e) => e.Effect = e.Data?.GetDataPresent(DataFormats.FileDrop) == true
             ? DragDropEffects.Copy : DragDropEffects.None;
