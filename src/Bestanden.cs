@@ -117,6 +117,16 @@ public static partial class Bestanden
         using var codec = SKCodec.Create(data);
         if (codec == null) return null;
 
+        var bmp = Pixels(codec);
+        if (bmp == null) return null;
+        // The codec's orientation tag is applied, so the bitmap that comes back is already
+        // upright.
+        return Rechtop(bmp, codec.EncodedOrigin);
+    }
+
+    /// <summary>Decodes the codec's pixels, or gives null when decoding fails.</summary>
+    private static SKBitmap? Pixels(SKCodec codec)
+    {
         // Whatever the source colour type, pixels are decoded into 32-bit BGRA with premultiplied
         // alpha.
         var straks = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
@@ -130,9 +140,7 @@ public static partial class Bestanden
             bmp.Dispose();
             return null;
         }
-        // The codec's orientation tag is applied, so the bitmap that comes back is already
-        // upright.
-        return Rechtop(bmp, codec.EncodedOrigin);
+        return bmp;
     }
 
     /// <summary>Zet een camerafoto in zijn echte stand, zonder dat er een enkel beeldpunt van verloren gaat.</summary>
@@ -639,11 +647,7 @@ public static partial class Bestanden
         }
         // Decoding uses the same premultiplied BGRA layout and the same check of the result as
         // OpenSkia.
-        var info = new SKImageInfo(cod.Info.Width, cod.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
-        var bmp = new SKBitmap(info);
-        if (cod.GetPixels(info, bmp.GetPixels()) is SKCodecResult.Success or SKCodecResult.IncompleteInput) return bmp;
-        bmp.Dispose();
-        return null;
+        return Pixels(cod);
     }
 
     /// <summary>
